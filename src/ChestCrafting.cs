@@ -58,7 +58,13 @@ namespace GearAndStorage
                    c.CheckAccess(player.GetPlayerID()) &&
                    (!c.m_checkGuardStone || PrivateArea.CheckAccess(c.transform.position, 0f, false, false));
         }
-        private static bool Accessible(Container c, Player player) => Eligible(c, player);
+        private static bool Accessible(Container c, Player player)
+        {
+            if (!Eligible(c, player)) return false;
+            // A chest that another game owns is requested from it and counts once its data arrived.
+            CraftingChestSync.Request(c, player);
+            return CraftingChestSync.Ready(c) && c.m_nview.IsOwner();
+        }
 
         internal static void SaveChest(Container chest)
         {
@@ -108,7 +114,7 @@ namespace GearAndStorage
             // m. A 0.8 m step within 3 s reuses the cached list.
             if (force || player != scanningPlayer || Time.time >= nextScan || Vector3.Distance(scanPosition, player.transform.position) > 1f)
             {
-                Containers.RemoveWhere(c => c == null);
+                Containers.RemoveWhere(c => c == null); CraftingChestSync.Prune();
                 nearby = Containers.Where(c => Accessible(c, player))
                     .OrderBy(c => (c.transform.position - player.transform.position).sqrMagnitude).ToList();
                 foreach (var chest in nearby) chest.Load();

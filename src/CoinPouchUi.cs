@@ -56,7 +56,7 @@ internal static class CoinPouchUi
         if (IsPreview(gui.m_dragInventory))
         {
             bool playerTarget = grid.GetInventory() == player.GetInventory();
-            if (playerTarget && PlayerSlots.SlotAt(PlayerSlots.Track(player), pos.x, pos.y) == PlayerLayoutMigration.CoinPouch)
+            if (playerTarget && PlayerSlots.SlotAt(PlayerSlots.Track(player), pos.x, pos.y) == PlayerSlots.PouchTag)
             {
                 Clear(gui);
                 return true;
@@ -74,7 +74,7 @@ internal static class CoinPouchUi
 
         // Returning false leaves every click outside the player's own pouch slot to the normal
         // grid handling.
-        if (grid.GetInventory() != player.GetInventory() || PlayerSlots.SlotAt(PlayerSlots.Track(player), pos.x, pos.y) != PlayerLayoutMigration.CoinPouch)
+        if (grid.GetInventory() != player.GetInventory() || PlayerSlots.SlotAt(PlayerSlots.Track(player), pos.x, pos.y) != PlayerSlots.PouchTag)
             return false;
 
         if (gui.m_dragItem is not null)

@@ -50,7 +50,7 @@ internal static class EquipmentRecovery
         PlayerSlots.Shoulders => player.m_shoulderItem,
         PlayerSlots.Utility => player.m_utilityItem,
         PlayerSlots.BackpackUtility => DualUtility.Extra(player),
-        PlayerLayoutMigration.CoinPouch => CoinPouches.Equipped(player),
+        PlayerSlots.PouchTag => CoinPouches.Equipped(player),
         PlayerSlots.Trinket => player.m_trinketItem,
         _ => null
     };

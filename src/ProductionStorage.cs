@@ -21,9 +21,9 @@ internal static class ProductionOptions
   internal static readonly Dictionary<string, string> Keys = new(StringComparer.Ordinal)
   {
     ["smelter"] = "Smelter", ["blastfurnace"] = "BlastFurnace", ["charcoal_kiln"] = "CharcoalKiln",
-    ["windmill"] = "Windmill", ["spinningwheel"] = "SpinningWheel", ["eitrrefinery"] = "EitrRefinery",
+    ["windmill"] = "Windmill", ["piece_spinningwheel"] = "SpinningWheel", ["eitrrefinery"] = "EitrRefinery",
     ["piece_cookingstation"] = "CookingStation", ["piece_cookingstation_iron"] = "IronCookingStation",
-    ["piece_oven"] = "Oven", ["fermenter"] = "Fermenter", ["sapcollector"] = "SapCollector"
+    ["piece_oven"] = "Oven", ["fermenter"] = "Fermenter", ["piece_sapcollector"] = "SapCollector"
   };
 
   internal static void Initialize(ConfigFile config)

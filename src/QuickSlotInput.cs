@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
-using ZInput = global::ZInput;
 namespace GearAndStorage
 {
  internal static class QuickSlotInput

@@ -139,6 +139,7 @@ namespace GearAndStorage
     WorkbenchNetwork.Reset();
     QuestNetwork.Reset();
     QuickStack.Reset();
+    CraftingChestSync.Reset();
    }
    finally{applying=false;}
    if(save)config.Save();

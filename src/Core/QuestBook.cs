@@ -2,6 +2,13 @@ using System; using System.Collections.Generic; using System.Linq;
 namespace GearAndStorage.Core
 {
     public sealed class QuestList { public List<QuestDefinition> Quests = new(); }
+    public sealed class QuestDefinition
+    {
+        public string ID, Title, Goal, PreReqID, SourceFile;
+        public List<QuestObjective> KillReqs = new(), GatherReqs = new();
+        public List<QuestReward> RewardItems = new();
+        public List<QuestSkill> SkillRewards = new();
+    }
     public sealed class QuestObjective { public string Prefab; public int Amount; }
     public sealed class QuestReward { public string Prefab; public int Amount = 1; }
     public sealed class QuestSkill { public string Skill; public float Amount; }
