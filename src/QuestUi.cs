@@ -342,11 +342,11 @@ internal static class QuestUi
         page = Math.Min(page, count - 1);
         GUILayout.BeginHorizontal();
         GUI.enabled = page > 0;
-        if (GUILayout.Button("← Strana", button, GUILayout.Width(120))) { page--; scroll = Vector2.zero; GUIUtility.ExitGUI(); }
+        if (GUILayout.Button(GaS.L.T("← Strana"), button, GUILayout.Width(120))) { page--; scroll = Vector2.zero; GUIUtility.ExitGUI(); }
         GUI.enabled = true;
         GUILayout.Label((page + 1) + " / " + count + "   ·   " + matches.Length + GaS.L.T(" questů"), small);
         GUI.enabled = page + 1 < count;
-        if (GUILayout.Button("Strana →", button, GUILayout.Width(120))) { page++; scroll = Vector2.zero; GUIUtility.ExitGUI(); }
+        if (GUILayout.Button(GaS.L.T("Strana →"), button, GUILayout.Width(120))) { page++; scroll = Vector2.zero; GUIUtility.ExitGUI(); }
         GUI.enabled = true;
         GUILayout.EndHorizontal();
         scroll = GUILayout.BeginScrollView(scroll);

@@ -85,9 +85,10 @@ namespace StandIn
                     Pieces.Interact(Find(a[1]), Me);
                     return true;
                 case "click" when n == 4 || n == 5:
-                case "rightclick" when n == 4:
+                case "rightclick" when n == 4 || n == 5:
                     {
-                        var mod = n == 5 ? (InventoryGrid.Modifier)Enum.Parse(typeof(InventoryGrid.Modifier), a[4], true) : InventoryGrid.Modifier.Select;
+                        if (a[0] == "rightclick" && n == 5) Keys.Press(a[4]);
+                        var mod = n == 5 && a[0] == "click" ? (InventoryGrid.Modifier)Enum.Parse(typeof(InventoryGrid.Modifier), a[4], true) : InventoryGrid.Modifier.Select;
                         if (!Grid(a[1]).Click(new Vector2i(Int(a[2]), Int(a[3])), mod, a[0] == "rightclick")) Out($"{a[0]}: no cell {a[2]},{a[3]} in the {a[1]} grid on screen");
                         return true;
                     }
@@ -177,6 +178,9 @@ namespace StandIn
                         Out("hang: " + (Pieces.Use(Find(a[1]), Me, item) ? a[2] + " hung" : a[2] + " refused"));
                         return true;
                     }
+                case "rows" when n == 2:
+                    Me.SetInventorySize(Int(a[1]));
+                    return true;
                 case "inv" when n <= 2:
                     {
                         var inventory = n == 1 ? Me.GetInventory() : Find(a[1]).GetComponent<Container>()?.GetInventory() ?? throw new ArgumentException(a[1] + " has no inventory");
@@ -225,8 +229,8 @@ namespace StandIn
             }
         }
 
-        static readonly string[] Usage = { "spawn PREFAB [X Z]", "give ITEM [AMOUNT]", "pickup #ID", "put #ID ITEM [AMOUNT]", "move X Z", "config SECTION KEY VALUE",
-            "language NAME", "key COMBO", "scroll AMOUNT", "open #ID", "click GRID X Y [Select|Split|Move|Drop]", "rightclick GRID X Y", "outside ", "split AMOUNT",
+        static readonly string[] Usage = { "spawn PREFAB [X Z]", "give ITEM [AMOUNT]", "pickup #ID", "put #ID ITEM [AMOUNT]", "move X Z", "rows N", "config SECTION KEY VALUE",
+            "language NAME", "key COMBO", "scroll AMOUNT", "open #ID", "click GRID X Y [Select|Split|Move|Drop]", "rightclick GRID X Y [KEYS]", "outside ", "split AMOUNT",
             "stackall ", "button NAME", "release NAME", "gui TEXT", "type TEXT", "hover NAME|GRID X Y", "craft ITEM", "build PIECE X Z", "kill #ID", "buy ITEM PRICE",
             "teleport ", "hang #ID ITEM", "inv [#ID]", "gear ", "screen ", "ui ", "objects ", "stations ", "settings ", "epicloot effects|count NAME|take NAME AMOUNT" };
 

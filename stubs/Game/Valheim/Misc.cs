@@ -43,6 +43,12 @@ public class Localization
     readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
     string m_language = "English";
 
+    Localization()
+    {
+        foreach (Skills.SkillType skill in Enum.GetValues(typeof(Skills.SkillType)))
+            m_words["skill_" + skill.ToString().ToLowerInvariant()] = Regex.Replace(skill.ToString(), "(?<=[a-z])[A-Z]", m => " " + m.Value.ToLowerInvariant());
+    }
+
     public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string value) => m_words[key] = value;
