@@ -43,8 +43,8 @@ namespace GearAndStorage
                 var state = Track(__instance); state.Loading = true;
                 EquipmentRecovery.Clear(__instance);
                 // Raises the height before vanilla loading so that items saved in the two slot
-                // rows have cells to load into.
-                __instance.GetInventory().m_height = Math.Max(__instance.GetInventory().GetHeight(), state.NormalRows + 2);
+                // rows have cells to load into; saved rows ("invrows", loaded later) may be up to 9.
+                __instance.GetInventory().m_height = Math.Max(__instance.GetInventory().GetHeight(), Math.Max(state.NormalRows, 9) + 2);
             }
             static void Postfix(Player __instance) { var s = Track(__instance);s.Loading=false;  Normalize(__instance); }
             /// <summary>

@@ -162,7 +162,7 @@ namespace StandIn
                         var coins = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
                         if (ObjectDB.instance.GetItemPrefab(a[1]) == null) throw new ArgumentException("unknown item " + a[1]);
                         int price = Int(a[2]);
-                        if (inventory.CountItems(coins) < price) { Out("buy: not enough coins"); return true; }
+                        if (!inventory.HaveItem(coins) || inventory.CountItems(coins) < price) { Out("buy: not enough coins"); return true; }
                         if (!inventory.HaveEmptySlot()) { Out("buy: inventory full"); return true; }
                         inventory.RemoveItem(coins, price);
                         inventory.AddItem(a[1], 1, 1, 0, 0L, "");
@@ -196,6 +196,7 @@ namespace StandIn
                             Out($"{slot}: {(item == null ? "-" : Item(item))}");
                         Out("equipped: " + string.Join(", ", me.GetInventory().GetAllItems().Where(i => i.m_equipped).Select(i => Prefab(i))));
                         Out($"weight: inventory {me.GetInventory().GetTotalWeight():0.##} equipment {me.GetEquipmentWeight():0.##} max carry {me.GetMaxCarryWeight():0.##}");
+                        Out("modifiers: " + string.Join(", ", Player.s_equipmentModifierSourceFields.Select((f, i) => $"{f.Name} {me.m_equipmentModifierValues[i]:0.##}")) + $", eitr regen {me.GetEquipmentEitrRegenModifier():0.##}");
                         Out("status effects: " + string.Join(", ", me.m_seman.GetStatusEffects().Select(s => s.name)));
                         return false;
                     }
@@ -209,7 +210,7 @@ namespace StandIn
                     foreach (var view in ZNetScene.instance.m_instances.Values.Where(v => v).ToList()) Out(Describe(view.gameObject));
                     return false;
                 case "stations" when n == 1:
-                    Out(Pieces.Stations() is var stations && stations != "" ? stations : "stations: none");
+                    foreach (var l in (Pieces.Stations() is var stations && stations != "" ? stations : "stations: none").Split(new[] { Environment.NewLine }, StringSplitOptions.None)) Out(l);
                     return false;
                 case "settings" when n == 1:
                     foreach (var l in Chainloader.PluginInfos.Values.Select(p => p.Instance).OfType<ConfigurationManager.ConfigurationManager>().SelectMany(m => m.SettingLines())) Out(l);
@@ -223,6 +224,15 @@ namespace StandIn
                         foreach (var l in (string[])terminal.GetMethod(char.ToUpper(a[1][0]) + a[1].Substring(1)).Invoke(null, args)) Out("epicloot: " + l);
                         return a[1] == "take";
                     }
+                case "skills" when n == 1:
+                    foreach (var skill in Me.GetSkills().GetSkillList()) Out($"skill {skill.m_type} level {skill.m_level:0} xp {skill.m_accumulator:0.##}");
+                    return false;
+                case "camera" when n == 1:
+                    Out($"camera: distance {GameCamera.instance.m_distance:0.##} cursor {ZCursor.LockState} {(ZCursor.Visible ? "shown" : "hidden")}");
+                    return false;
+                case "quester":
+                    foreach (var l in Quester.QuesterPlugin.Command(a.Skip(1).ToArray())) Out(l);
+                    return false;
                 default:
                     Out(Usage.Any(u => u.StartsWith(a[0] + " ")) ? "usage: " + string.Join(" | ", Usage.Where(u => u.StartsWith(a[0] + " "))) : "unknown command: " + line);
                     return false;
@@ -232,7 +242,7 @@ namespace StandIn
         static readonly string[] Usage = { "spawn PREFAB [X Z]", "give ITEM [AMOUNT]", "pickup #ID", "put #ID ITEM [AMOUNT]", "move X Z", "rows N", "config SECTION KEY VALUE",
             "language NAME", "key COMBO", "scroll AMOUNT", "open #ID", "click GRID X Y [Select|Split|Move|Drop]", "rightclick GRID X Y [KEYS]", "outside ", "split AMOUNT",
             "stackall ", "button NAME", "release NAME", "gui TEXT", "type TEXT", "hover NAME|GRID X Y", "craft ITEM", "build PIECE X Z", "kill #ID", "buy ITEM PRICE",
-            "teleport ", "hang #ID ITEM", "inv [#ID]", "gear ", "screen ", "ui ", "objects ", "stations ", "settings ", "epicloot effects|count NAME|take NAME AMOUNT" };
+            "teleport ", "hang #ID ITEM", "inv [#ID]", "gear ", "screen ", "ui ", "objects ", "stations ", "settings ", "epicloot effects|count NAME|take NAME AMOUNT", "skills ", "camera ", "quester [off|suppress|scope|killer ...]" };
 
         static InventoryGrid Grid(string name) => name == "player" ? Gui.m_playerGrid : name == "container" ? Gui.m_containerGrid : throw new ArgumentException("grid is player or container");
 

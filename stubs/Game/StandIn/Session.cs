@@ -34,6 +34,7 @@ namespace StandIn
             foreach (var name in options.Where(o => o.StartsWith("plugin=")))
                 plugins.AddRange(Assembly.Load(name.Substring(7)).GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin), false)));
             plugins.Add(typeof(ConfigurationManager.ConfigurationManager));
+            plugins.Add(typeof(Quester.QuesterPlugin));
             Chainloader.Load(plugins);
 
             var prefabs = new GameObject("_Prefabs");

@@ -184,6 +184,7 @@ namespace UnityEngine
         internal Component CloneComponent()
         {
             var c = (Component)MemberwiseClone(); c.awoken = false; c.origin = this; c.destroyed = false;
+            if (c is MonoBehaviour b) b.invokes = new List<(string, float, float)>();
             foreach (var f in Fields(c.GetType()))
             {
                 var v = f.GetValue(c);
@@ -227,7 +228,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
-        readonly List<(string method, float at, float repeat)> invokes = new List<(string, float, float)>();
+        internal List<(string method, float at, float repeat)> invokes = new List<(string, float, float)>();
         public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => invokes.Clear();

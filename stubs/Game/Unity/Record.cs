@@ -104,7 +104,7 @@ namespace StandIn
                         if (c is Behaviour b && b.enabled)
                             switch (c)
                             {
-                                case TMP_Text t: parts.Add("\"" + t.text + "\""); break;
+                                case TMP_Text t: parts.Add("\"" + t.text + "\"" + t.Layout()); break;
                                 case Image i: parts.Add(i.sprite != null ? "Image " + i.sprite.name : "Image"); break;
                                 case Button button: parts.Add(button.interactable ? "Button" : "Button [disabled]"); break;
                             }

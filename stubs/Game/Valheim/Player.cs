@@ -17,7 +17,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData;
     public Skills m_skills;
     Dictionary<string, string> m_uniqueKeys;
-    HashSet<string> m_knownRecipes;
+    HashSet<string> m_knownRecipes, m_knownMaterial;
     string m_playerName = "", m_guardianPower = "";
     Piece m_buildPiece;
     Vector3 m_placePoint;
@@ -31,8 +31,14 @@ public class Player : Humanoid
         m_customData = new Dictionary<string, string>();
         m_uniqueKeys = new Dictionary<string, string>();
         m_knownRecipes = new HashSet<string>();
+        m_knownMaterial = new HashSet<string>();
         m_skills = new Skills();
-        m_inventory.m_onChanged += () => { if (!m_isLoading) UpdateKnownRecipesList(); };
+        m_inventory.m_onChanged += () =>
+        {
+            if (m_isLoading) return;
+            foreach (var item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
+            UpdateKnownRecipesList();
+        };
         s_players.Add(this);
     }
 
@@ -127,7 +133,7 @@ public class Player : Humanoid
         && HaveRequirementItems(recipe, discover, qualityLevel, amount);
 
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1) =>
-        piece.m_resources.All(r => r.m_resItem == null || (discover ? m_inventory.HaveItem(Name(r)) : m_inventory.CountItems(Name(r)) >= r.GetAmount(qualityLevel) * amount));
+        piece.m_resources.All(r => r.m_resItem == null || (discover ? m_knownMaterial.Contains(Name(r)) : m_inventory.CountItems(Name(r)) >= r.GetAmount(qualityLevel) * amount));
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {

@@ -55,7 +55,7 @@ public class InventoryGui : MonoBehaviour
         {
             var requirement = Hud.Part(crafting, "Requirement" + i, new Vector2(0, 0), new Vector2(10 + i * 120, 70), new Vector2(110, 90), typeof(Image));
             Hud.Part(requirement, "res_name", new Vector2(.5f, 1), Vector2.zero, new Vector2(110, 24), typeof(TextMeshProUGUI));
-            Hud.Part(requirement, "res_amount", new Vector2(.5f, 0), Vector2.zero, new Vector2(110, 24), typeof(TextMeshProUGUI));
+            Hud.Part(requirement, "res_amount", new Vector2(.5f, 0), Vector2.zero, new Vector2(50, 24), typeof(TextMeshProUGUI));
             requirement.gameObject.SetActive(false);
             m_recipeRequirementList[i] = requirement;
         }

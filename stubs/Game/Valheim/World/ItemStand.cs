@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemStand (item stand, and a boss altar when it has a guardian power): the hung item is
+// Stand-in for the game's ItemStand (item stand, and a boss altar when it has a guardian power, granted on interact): the hung item is
 // kept in the ZDO and every game shows it through SetVisualItem.
 using System.Collections.Generic;
 using UnityEngine;
@@ -38,7 +38,9 @@ public class ItemStand : MonoBehaviour
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || !HaveAttachment() || !m_canBeRemoved) return false;
+        if (hold || !HaveAttachment()) return false;
+        if (m_guardianPower != null && user is Player player) { player.SetGuardianPower(m_guardianPower.name); return true; }
+        if (!m_canBeRemoved) return false;
         m_nview.InvokeRPC("RPC_DropItem");
         return true;
     }
