@@ -53,6 +53,7 @@ public static class Program
                     Frames(1); break;
                 case "use" when words.Length == 2 && int.TryParse(words[1], out var g) && g >= 1 && g <= games.Count:
                     current = games[g - 1]; output.WriteLine("game " + g); break;
+                case "use": output.WriteLine("use: no such game"); break;
                 case "leave":
                     if (games.Count < 2) { output.WriteLine("leave: no game 2"); break; }
                     games[1].Quit(); games[0].Receive(games[1].Send()); games.RemoveAt(1); current = games[0]; Frames(1); break;

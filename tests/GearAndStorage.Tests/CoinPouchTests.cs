@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using GearAndStorage.Core;
@@ -11,19 +10,6 @@ namespace GearAndStorage.Tests
     {
         // What each run of COMMAND printed, in order.
         static string[] Blocks(string output, string command) => ("\n" + output).Split("\n> ").Where(b => b.StartsWith(command + "\n")).ToArray();
-
-        // Epic Loot's types, once loaded, stay visible to every later start in this process: such runs get a process of their own.
-        static string RunAlone(string script, params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--dir", Start.NewDir() }.Concat(args)) start.ArgumentList.Add(arg);
-            using var host = Process.Start(start);
-            host.StandardInput.Write(script);
-            host.StandardInput.Close();
-            var output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            return output;
-        }
 
         const string Wear = "key Tab\ngive GaS_CoinPouch_1\nrightclick player 0 0\n";
 
@@ -116,7 +102,7 @@ namespace GearAndStorage.Tests
         public void K7_TooltipAndPassive(bool epicLoot)
         {
             var script = "key Tab\ngive GaS_CoinPouch_2\nrightclick player 0 0\ngive Coins 9000\nhover player 7 6\nui\nepicloot effects\nrightclick player 7 6\nepicloot effects\nquit";
-            var output = RunAlone(script, epicLoot ? ["--epicloot"] : []);
+            var output = Start.RunAlone(script, epicLoot ? ["--epicloot"] : []);
             Assert.Contains("Click: withdraw coins.", output);
             Assert.Contains($"{9000:N0} / {20000:N0} coins", output);
             Assert.Contains(epicLoot ? "Passive (Epic Loot): Movement speed +2%" : "Install Epic Loot to enable the passive.", output);

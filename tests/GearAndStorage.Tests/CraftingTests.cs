@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using GearAndStorage.Core;
@@ -10,19 +9,6 @@ namespace GearAndStorage.Tests
     public class CraftingTests
     {
         static string Run(string script, params string[] args) => Start.Run(script.Replace("; ", "\n") + "\nquit", args);
-
-        // Epic Loot in a process of its own: the plugin looks for it among all loaded assemblies, where an earlier game's copy would come first.
-        static string RunAlone(string script, params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--dir", Start.NewDir() }.Concat(args)) start.ArgumentList.Add(arg);
-            using var host = Process.Start(start);
-            host.StandardInput.Write(script.Replace("; ", "\n") + "\nquit\n");
-            host.StandardInput.Close();
-            var output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            return output;
-        }
 
         [Fact]
         public void C1_CraftAndBuildFromChests()
@@ -44,9 +30,9 @@ namespace GearAndStorage.Tests
         [Fact]
         public void C2_EpicLootMaterials()
         {
-            var output = RunAlone("config Crafting CraftFromChests true; spawn piece_chest_wood 3 0; spawn piece_chest_wood 8 0; spawn piece_chest_wood 40 0; "
+            var output = Start.RunAlone(("config Crafting CraftFromChests true; spawn piece_chest_wood 3 0; spawn piece_chest_wood 8 0; spawn piece_chest_wood 40 0; "
                 + "put #2 Wood 30; put #3 Wood 20; put #3 HelmetLeather 1; put #4 Wood 50; give Wood 7; epicloot count $item_wood; "
-                + "epicloot count $item_helmetleather; epicloot take $item_wood 35; inv #3; epicloot take $item_wood 40", "--epicloot");
+                + "epicloot count $item_helmetleather; epicloot take $item_wood 35; inv #3; epicloot take $item_wood 40").Replace("; ", "\n") + "\nquit\n", "--epicloot");
             Assert.Contains("Epic Loot optional crafting-material provider registered.", output);
             Assert.Contains("epicloot: cysaza.GearAndStorage: 50\n", output.Replace("\r", ""));
             Assert.Contains("epicloot: cysaza.GearAndStorage: 0\n", output.Replace("\r", ""));

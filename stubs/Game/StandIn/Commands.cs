@@ -170,7 +170,7 @@ namespace StandIn
                         return true;
                     }
                 case "teleport" when n == 1:
-                    Out("teleport: " + (Me.GetInventory().IsTeleportable() ? "allowed" : "refused, $msg_noteleport"));
+                    Out("teleport: " + (Me.GetInventory().IsTeleportable() ? "allowed" : "refused"));
                     return false;
                 case "hang" when n == 3:
                     {
