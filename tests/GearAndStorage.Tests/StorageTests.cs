@@ -86,6 +86,7 @@ namespace GearAndStorage.Tests
         [InlineData("spawn piece_chest_wood 2 0\nput #2 Stone 5\nopen #2\nclick container 0 2\nrelease GearAndStorage.Trash", "Put an item from your own inventory into the trash.")]
         [InlineData("give GaS_CoinPouch_1\nrightclick player 0 0\ngive Coins 300\nrightclick player 7 6\nclick player 0 0\nrelease GearAndStorage.Trash", "Empty the coin pouch before deleting it.")]
         [InlineData("give Wood 30\nclick player 0 5\nrelease GearAndStorage.Trash\ngive Wood 5\nbutton Confirm", "The item has changed meanwhile. Put it in the trash again.")]
+        [InlineData("give QuestLetter\nclick player 0 5\nrelease GearAndStorage.Trash", "Quest items cannot be deleted.")]
         public void T5_TrashRefuses(string steps, string message)
         {
             var output = Start.Run("key Tab\n" + steps + "\nquit");

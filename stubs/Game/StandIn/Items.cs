@@ -9,7 +9,7 @@ namespace StandIn
 {
     public static class Items
     {
-        // prefab, English name, item type, max stack, weight, and "noport" for items that cannot pass a portal
+        // prefab, English name, item type, max stack, weight, and "noport" for items that cannot pass a portal or "quest" for a quest item
         static readonly string[] Table =
         {
             "Wood,Wood,Material,50,2", "Stone,Stone,Material,50,2", "FineWood,Fine wood,Material,50,2", "RoundLog,Core wood,Material,50,2",
@@ -29,7 +29,7 @@ namespace StandIn
             "Bread,Bread,Consumable,10,0.5", "MeadBaseTasty,Tasty mead base,Material,10,1", "MeadTasty,Tasty mead,Consumable,10,1",
             "HelmetLeather,Leather helmet,Helmet,1,1", "ArmorLeatherChest,Leather tunic,Chest,1,5", "ArmorLeatherLegs,Leather pants,Legs,1,5",
             "CapeDeerHide,Deer hide cape,Shoulder,1,1", "BeltStrength,Megingjord,Utility,1,1", "Wishbone,Wishbone,Utility,1,0.5",
-            "Demister,Wisp light,Utility,1,0.5", "TrinketBronzeHealth,Bronze trinket,Trinket,1,0.5",
+            "Demister,Wisp light,Utility,1,0.5", "TrinketBronzeHealth,Bronze trinket,Trinket,1,0.5", "QuestLetter,Sealed letter,Misc,1,0.1,quest",
         };
 
         public static List<GameObject> Create(Transform root)
@@ -51,7 +51,8 @@ namespace StandIn
                 s.m_itemType = (ItemDrop.ItemData.ItemType)System.Enum.Parse(typeof(ItemDrop.ItemData.ItemType), row[2]);
                 s.m_maxStackSize = int.Parse(row[3]);
                 s.m_weight = float.Parse(row[4], CultureInfo.InvariantCulture);
-                s.m_teleportable = row.Length < 6;
+                s.m_teleportable = !row.Contains("noport");
+                s.m_questItem = row.Contains("quest");
                 s.m_icons = new[] { Sprite.Create(new Texture2D(64, 64) { name = row[0] }, new Rect(0, 0, 64, 64), new Vector2(.5f, .5f)) };
                 if (item.IsEquipable()) { s.m_useDurability = true; s.m_maxDurability = 200f; s.m_maxQuality = 4; }
                 item.m_durability = s.m_maxDurability;
