@@ -3,13 +3,12 @@ using System.IO;
 using System.Linq;
 using GearAndStorage.Core;
 using Xunit;
+using static GearAndStorage.Tests.Start;
 
 namespace GearAndStorage.Tests
 {
     public class CoinPouchTests
     {
-        // What each run of COMMAND printed, in order.
-        static string[] Blocks(string output, string command) => ("\n" + output).Split("\n> ").Where(b => b.StartsWith(command + "\n")).ToArray();
 
         const string Wear = "key Tab\ngive GaS_CoinPouch_1\nrightclick player 0 0\n";
 

@@ -1,14 +1,12 @@
 using System.Linq;
 using GearAndStorage.Core;
 using Xunit;
+using static GearAndStorage.Tests.Start;
 
 namespace GearAndStorage.Tests
 {
     public class PlayerInventoryTests
     {
-        // What the nth run of a command printed, up to the next command.
-        static string Out(string output, string command, int nth = 0) => output.Split("\n> ").Where(p => p.Split('\n')[0] == command).ElementAt(nth);
-
         [Fact]
         public void P1_Rows()
         {

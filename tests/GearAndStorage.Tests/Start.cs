@@ -13,6 +13,10 @@ namespace GearAndStorage.Tests
     {
         internal static string NewDir() => Directory.CreateTempSubdirectory("gas-test-").FullName;
 
+        // What each run of COMMAND printed, in order.
+        internal static string[] Blocks(string output, string command) => ("\n" + output).Split("\n> ").Where(b => b.Split('\n')[0] == command).ToArray();
+        internal static string Out(string output, string command, int nth = 0) => Blocks(output, command)[nth];
+
         internal static string Run(string script, params string[] args)
         {
             if (Array.IndexOf(args, "--dir") < 0) args = [.. args, "--dir", NewDir()];

@@ -1,14 +1,12 @@
 using System.Linq;
 using GearAndStorage.Core;
 using Xunit;
+using static GearAndStorage.Tests.Start;
 
 namespace GearAndStorage.Tests
 {
     public class StorageTests
     {
-        // What the nth run of a command printed, up to the next command.
-        static string Out(string output, string command, int nth = 0) => output.Split("\n> ").Where(p => p.StartsWith(command + "\n")).ElementAt(nth);
-
         [Fact]
         public void T1_ContainerSizes()
         {
