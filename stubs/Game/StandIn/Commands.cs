@@ -37,17 +37,9 @@ namespace StandIn
                     }
                 case "give" when n == 2 || n == 3:
                     {
-                        int amount = n == 3 ? Int(a[2]) : 1, given = 0;
+                        int amount = n == 3 ? Int(a[2]) : 1;
                         var prefab = ObjectDB.instance.GetItemPrefab(a[1]) ?? throw new ArgumentException("unknown item " + a[1]);
-                        while (given < amount)
-                        {
-                            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                            item.m_dropPrefab = prefab;
-                            item.m_stack = Math.Min(amount - given, Math.Max(1, item.m_shared.m_maxStackSize));
-                            int stack = item.m_stack;
-                            if (Me.GetInventory().AddItem(item)) given += stack;
-                            else { given += stack - item.m_stack; break; }
-                        }
+                        int given = Items.Add(Me.GetInventory(), prefab, amount);
                         Out($"give: {given} {a[1]}" + (given < amount ? $" ({amount - given} did not fit)" : ""));
                         return true;
                     }
@@ -143,7 +135,7 @@ namespace StandIn
                         Me.SetPlacement(piece, new Vector3(Float(a[2]), 0, Float(a[3])));
                         After = () =>
                         {
-                            var built = ZNetScene.instance.m_instances.Values.FirstOrDefault(v => v && !before.Contains(v) && Prefab(v.gameObject) == a[1]);
+                            var built = ZNetScene.instance.m_instances.Values.FirstOrDefault(v => v && !before.Contains(v) && Utils.GetPrefabName(v.gameObject) == a[1]);
                             Out(built != null ? "build: " + Describe(built.gameObject) : "build: " + a[1] + " not placed");
                         };
                         return true;
@@ -210,7 +202,7 @@ namespace StandIn
                     foreach (var view in ZNetScene.instance.m_instances.Values.Where(v => v).ToList()) Out(Describe(view.gameObject));
                     return false;
                 case "stations" when n == 1:
-                    foreach (var l in (Pieces.Stations() is var stations && stations != "" ? stations : "stations: none").Split(new[] { Environment.NewLine }, StringSplitOptions.None)) Out(l);
+                    foreach (var l in Pieces.Stations().DefaultIfEmpty("stations: none")) Out(l);
                     return false;
                 case "settings" when n == 1:
                     foreach (var l in Chainloader.PluginInfos.Values.Select(p => p.Instance).OfType<ConfigurationManager.ConfigurationManager>().SelectMany(m => m.SettingLines())) Out(l);
@@ -246,7 +238,6 @@ namespace StandIn
 
         static InventoryGrid Grid(string name) => name == "player" ? Gui.m_playerGrid : name == "container" ? Gui.m_containerGrid : throw new ArgumentException("grid is player or container");
 
-        static string Prefab(GameObject go) => go.name.Replace("(Clone)", "").Trim();
         static string Prefab(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
 
         static string Item(ItemDrop.ItemData item) =>
@@ -270,7 +261,7 @@ namespace StandIn
             var p = go.transform.position;
             var owner = zdo == null ? "" : zdo.IsOwner() ? " owner this game" : $" owner game {zdo.GetOwner()}";
             var drop = go.GetComponent<ItemDrop>();
-            return $"{(zdo == null ? "#?" : Id(zdo))} {(drop != null ? Prefab(go) + " x" + drop.m_itemData.m_stack : Pieces.Describe(go))} at ({p.x:0.#}, {p.z:0.#}){owner}";
+            return $"{(zdo == null ? "#?" : Id(zdo))} {(drop != null ? Utils.GetPrefabName(go) + " x" + drop.m_itemData.m_stack : Pieces.Describe(go))} at ({p.x:0.#}, {p.z:0.#}){owner}";
         }
     }
 }

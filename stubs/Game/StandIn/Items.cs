@@ -102,6 +102,21 @@ namespace StandIn
             return recipes;
         }
 
+        // Adds amount of the item prefab in full stacks through Inventory.AddItem(ItemData); returns how many fit.
+        public static int Add(Inventory inventory, GameObject prefab, int amount)
+        {
+            int added = 0;
+            while (added < amount)
+            {
+                var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_dropPrefab = prefab;
+                int stack = item.m_stack = Mathf.Min(amount - added, Mathf.Max(1, item.m_shared.m_maxStackSize));
+                if (inventory.AddItem(item)) added += stack;
+                else { added += stack - item.m_stack; break; }
+            }
+            return added;
+        }
+
         public static GameObject PlayerPrefab(Transform root)
         {
             var go = new GameObject("Player");

@@ -131,22 +131,12 @@ namespace StandIn
         public static int Put(Container container, string itemName, int amount)
         {
             var prefab = ObjectDB.instance.GetItemPrefab(itemName);
-            if (prefab == null || container.m_inventory == null || !container.IsOwner()) return 0;
-            int stored = 0;
-            while (stored < amount)
-            {
-                var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                item.m_dropPrefab = prefab;
-                int stack = item.m_stack = Mathf.Min(amount - stored, item.m_shared.m_maxStackSize);
-                if (container.m_inventory.AddItem(item)) stored += stack;
-                else { stored += stack - item.m_stack; break; }
-            }
-            return stored;
+            return prefab == null || container.m_inventory == null || !container.IsOwner() ? 0 : Items.Add(container.m_inventory, prefab, amount);
         }
 
         public static string Describe(GameObject target)
         {
-            var text = new StringBuilder(target.name.Replace("(Clone)", ""));
+            var text = new StringBuilder(Utils.GetPrefabName(target));
             var zdo = target.GetComponent<ZNetView>()?.GetZDO();
             var c = target.GetComponent<Container>();
             if (c != null) text.Append($" {c.m_width}x{c.m_height} items {c.m_inventory?.GetAllItems().Count ?? 0}{(c.IsInUse() || zdo != null && zdo.GetInt(ZDOVars.s_inUse) != 0 ? " in use" : "")}");
@@ -178,16 +168,10 @@ namespace StandIn
             return text.ToString();
         }
 
-        public static string Stations()
+        public static List<string> Stations() => CraftingStation.m_allStations.Where(s => s != null).Select(s =>
         {
-            var text = new StringBuilder();
-            foreach (var s in CraftingStation.m_allStations.Where(s => s != null))
-            {
-                var range = s.GetStationBuildRange();
-                var p = s.transform.position;
-                text.AppendLine($"{s.gameObject.name.Replace("(Clone)", "")} {s.m_name} at ({p.x:0.#}, {p.z:0.#}) build range {range:0.#} marker {s.m_areaMarkerCircle?.m_radius ?? 0f:0.#}");
-            }
-            return text.ToString().TrimEnd();
-        }
+            var p = s.transform.position;
+            return $"{Utils.GetPrefabName(s.gameObject)} {s.m_name} at ({p.x:0.#}, {p.z:0.#}) build range {s.GetStationBuildRange():0.#} marker {s.m_areaMarkerCircle?.m_radius ?? 0f:0.#}";
+        }).ToList();
     }
 }

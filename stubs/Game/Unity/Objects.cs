@@ -16,7 +16,6 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName = "";
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => id;
         static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -173,13 +172,14 @@ namespace UnityEngine
 
         internal void Awaken() { if (awoken) return; awoken = true; Message("Awake"); if (this is Behaviour b && b.enabled) Message("OnEnable"); }
         internal void SendDestroy() { if (awoken && !destroyed) Message("OnDestroy"); }
-        internal void Message(string method)
+        internal void Message(string method) => MessageMethod(GetType(), method)?.Invoke(this, null);
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        internal static MethodInfo MessageMethod(Type type, string method)
         {
-            for (var t = GetType(); t != null && t != typeof(Component); t = t.BaseType)
-            {
-                var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(this, null); return; }
-            }
+            if (messages.TryGetValue((type, method), out var m)) return m;
+            for (var t = type; m == null && t != typeof(Component); t = t.BaseType)
+                m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return messages[(type, method)] = m;
         }
         internal Component CloneComponent()
         {
@@ -233,7 +233,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => invokes.Clear();
         public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
         internal void RunInvokes()
         {
             for (int i = 0; i < invokes.Count; i++)
@@ -254,7 +253,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 position
         {
             get => parentTransform == null ? localPosition : parentTransform.position + localPosition;
@@ -263,8 +261,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -275,15 +271,12 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
         }
         public void SetAsLastSibling() { if (parentTransform == null) return; parentTransform.children.Remove(this); parentTransform.children.Add(this); }
-        public void SetAsFirstSibling() { if (parentTransform == null) return; parentTransform.children.Remove(this); parentTransform.children.Insert(0, this); }
-        public int GetSiblingIndex() => parentTransform?.children.IndexOf(this) ?? 0;
         public Transform Find(string path)
         {
             Transform t = this;
             foreach (var part in path.Split('/')) { t = t.children.FirstOrDefault(c => c.gameObject.name == part); if (t == null) return null; }
             return t;
         }
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentTransform) if (t == p) return true; return false; }
         internal IEnumerable<GameObject> Tree() { yield return gameObject; foreach (var c in children.ToArray()) foreach (var g in c.Tree()) yield return g; }
         internal virtual void CopyFrom(Transform other) { localPosition = other.localPosition; localScale = other.localScale; rotation = other.rotation; }
         public IEnumerator<Transform> GetEnumerator() => children.ToList().GetEnumerator();

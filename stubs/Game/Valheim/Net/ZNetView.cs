@@ -99,7 +99,7 @@ public partial class ZNetScene : MonoBehaviour
     public void Destroy(GameObject go)
     {
         var zdo = go.GetComponent<ZNetView>()?.GetZDO();
-        if (zdo != null && zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+        if (zdo != null) ZDOMan.instance.DestroyZDO(zdo);
         Object.Destroy(go);
     }
 
