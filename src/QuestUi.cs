@@ -378,7 +378,7 @@ internal static class QuestUi
                 }
                 else if (!book.Available(q))
                     GUILayout.Label(GaS.L.T("Nejprve dokonči: ") +
-                        (book.Definitions.FirstOrDefault(p => p.ID == q.PreReqID)?.Title ?? q.PreReqID), small);
+                        (book.Definitions.Where(p => p.ID == q.PreReqID).Select(QuestTitle).FirstOrDefault() ?? q.PreReqID), small);
                 else
                 {
                     // Only one quest may be accepted at a time, so Accept stays disabled while any

@@ -49,7 +49,7 @@ namespace GearAndStorage
   internal static void Tick(Player player,bool canAct)
   {
    if(pending.Count==0)return;
-   foreach(var item in pending.ToArray())
+   foreach(var item in pending.OrderBy(i=>i.Value.Id).ToArray())
    {
     var chest=item.Key;
     var r=item.Value;

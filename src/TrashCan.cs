@@ -118,7 +118,7 @@ internal static class TrashUi {
       button.AddComponent<UIDragHandler>().m_onReleasedOn += (UIDragHandler _) => Stage();
     }
     button.SetActive(Enabled.Value);
-    button.GetComponentInChildren<TMP_Text>().text = GaS.L.T("KOŠ");
+    button.GetComponentInChildren<TMP_Text>(true).text = GaS.L.T("KOŠ");
     UpdateTooltip();
   }
 

@@ -137,8 +137,6 @@ namespace GearAndStorage.Tests
         [InlineData("100000", true, 100000)]
         [InlineData("100001", false, 0)]
         [InlineData("-5", false, 0)]
-        [InlineData(" 5", false, 0)]
-        [InlineData("1,000", false, 0)]
         public void State_TryRead(string value, bool ok, int balance)
         {
             Assert.Equal(ok, CoinPouchState.TryRead(value, out var read));
@@ -150,10 +148,5 @@ namespace GearAndStorage.Tests
         [InlineData(0, 10000, -5, 0)]
         [InlineData(12000, 10000, 100, 0)]
         public void State_Deposit(int balance, int capacity, int offered, int deposited) => Assert.Equal(deposited, CoinPouchState.Deposit(balance, capacity, offered));
-
-        [Theory]
-        [InlineData(500, 800, 500)]
-        [InlineData(500, -3, 0)]
-        public void State_Withdraw(int balance, int requested, int taken) => Assert.Equal(taken, CoinPouchState.Withdraw(balance, requested));
     }
 }

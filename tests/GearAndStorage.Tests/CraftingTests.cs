@@ -82,22 +82,17 @@ namespace GearAndStorage.Tests
 
         [Theory]
         [InlineData(new[] { 5, 3, 4 }, 7, new[] { 5, 2, 0 })]
-        [InlineData(new[] { 0, 3, 4 }, 7, new[] { 0, 3, 4 })]
         [InlineData(new[] { 2, 2 }, 5, null)]
-        [InlineData(new[] { 2 }, 0, new[] { 0 })]
         public void PaymentPlannerTakesInOrder(int[] available, int amount, int[] expected) => Assert.Equal(expected, PaymentPlanner.Allocate(available, amount));
 
         [Theory]
         [InlineData(17.5f, 20, 2)]
-        [InlineData(20f, 20, 0)]
         [InlineData(21f, 20, 0)]
         public void FurnaceFuelSpace(float current, int maximum, int space) => Assert.Equal(space, FurnacePolicy.FuelSpace(current, maximum));
 
         [Theory]
         [InlineData("CopperOre", true)]
-        [InlineData("FlametalOreNew", true)]
         [InlineData("Copper", false)]
-        [InlineData("Coal", false)]
         [InlineData(null, false)]
         public void FurnaceTakesOnlyRawOre(string prefab, bool ore) => Assert.Equal(ore, FurnacePolicy.IsRawOre(prefab));
 

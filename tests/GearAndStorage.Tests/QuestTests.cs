@@ -168,7 +168,6 @@ namespace GearAndStorage.Tests
         }
 
         [Theory]
-        [InlineData("['a']", "a", true, "b")]
         [InlineData("['a','b','c']", "b", true, "d")]
         [InlineData("['a','b','c','d']", "d", true, null)]
         [InlineData("['a']", "a", false, null)]

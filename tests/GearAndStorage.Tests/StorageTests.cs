@@ -50,12 +50,13 @@ namespace GearAndStorage.Tests
         public void T4_QuickStack()
         {
             var output = Start.Run("key B\ngive Wood 30\ngive Stone 20\ngive Demister 1\nspawn piece_chest_wood 3 0\nspawn piece_chest 6 0\nspawn piece_chest 40 0\n"
-                + "put #2 Wood 1\nput #3 Wood 1\nput #3 Stone 1\nput #3 Demister 1\nput #4 Stone 1\nkey B\ninv\ninv #2\ninv #3\ninv #4\nquit");
+                + "put #2 Wood 1\nput #3 Wood 1\nput #3 Stone 1\nput #3 Demister 1\nput #4 Stone 1\nkey B\ngive Wood 5\nkey B\ninv\ninv #2\ninv #3\ninv #4\nquit");
             Assert.Contains("message Center: No accessible chest in range.", Out(output, "key B"));
             Assert.Contains("message Center: Stored 50 item(s) in 2 chest(s).", Out(output, "key B", 1));
             Assert.Contains("items 1 ", Out(output, "inv"));
             Assert.Contains("0,0 Demister", Out(output, "inv"));
-            Assert.Contains("Wood \"Wood\" 31/50", Out(output, "inv #2"));
+            Assert.Contains("message Center: Stored 5 item(s) in 1 chest(s).", Out(output, "key B", 2));
+            Assert.Contains("Wood \"Wood\" 36/50", Out(output, "inv #2"));
             Assert.Contains("Stone \"Stone\" 21/50", Out(output, "inv #3"));
             Assert.Contains("Wood \"Wood\" 1/50", Out(output, "inv #3"));
             Assert.Contains("Stone \"Stone\" 1/50", Out(output, "inv #4"));
@@ -66,7 +67,8 @@ namespace GearAndStorage.Tests
         {
             const string stage = "click player 0 5 Split\nsplit 10\nrelease GearAndStorage.Trash\n";
             var output = Start.Run("give Wood 30\ngive Demister 1\nkey Tab\nhover GearAndStorage.Trash\nrightclick player 0 0\nclick player 4 6\nrelease GearAndStorage.Trash\nclick player 4 6\n"
-                + stage + "ui\nbutton Cancel\ninv\n" + stage + "button Confirm\ninv\n" + stage + "key Escape\nui\ninv\nquit");
+                + stage + "ui\nbutton Cancel\ninv\n" + stage + "button Confirm\ninv\n" + stage + "key Escape\nui\ninv\n"
+                + "config Trash Enabled false\nspawn piece_chest_wood 2 0\nput #2 Stone 3\nopen #2\nclick container 0 2 Move\ninv #2\nui\nquit");
             Assert.Contains("message Center: Equipment and quick slots are protected.", Out(output, "release GearAndStorage.Trash"));
             var dialog = Out(output, "ui");
             Assert.Contains("Text: \"Drag an unwanted item here. You will confirm the deletion first.\"", dialog);
@@ -78,6 +80,10 @@ namespace GearAndStorage.Tests
             Assert.Contains("0,5 Wood \"Wood\" 20/50", Out(output, "inv", 1));
             Assert.DoesNotContain("TrashConfirm", Out(output, "ui", 1));
             Assert.Contains("0,5 Wood \"Wood\" 20/50", Out(output, "inv", 2));
+            Assert.Contains("items 0 ", Out(output, "inv #2"));
+            Assert.Contains("GearAndStorage.Panel", Out(output, "ui", 2));
+            Assert.DoesNotContain("GearAndStorage.Trash", Out(output, "ui", 2));
+            Assert.DoesNotContain("Exception", output);
         }
 
         [Theory]
