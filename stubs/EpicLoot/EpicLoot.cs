@@ -6,6 +6,10 @@ using System.Linq;
 
 namespace EpicLoot
 {
+    // The mod as BepInEx loads it, under the id that GearAndStorage names as a soft dependency.
+    [BepInEx.BepInPlugin("randyknapp.mods.epicloot", "Epic Loot", "1.0.0")]
+    public sealed class EpicLootPlugin : BepInEx.BaseUnityPlugin { }
+
     public class MagicItemEffect
     {
         public string EffectType;

@@ -1,5 +1,5 @@
 // The start: loads the stand-in game (Game.dll) and the plugin into one AssemblyLoadContext per game,
-// drives their frames and the link between them, and reads console commands (see standin.md).
+// drives their frames and the link between them, and reads console commands (see the README).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -52,6 +52,9 @@ namespace GearAndStorage.Tests
             Assert.Contains("Coins \"Coins\" 2000/10000", Blocks(output, "inv")[0]);
             Assert.Contains("coins.v1=10000", Blocks(output, "inv").Last());
             Assert.Contains("Coins \"Coins\" 2300/10000", Blocks(output, "inv").Last());
+            var full = Start.Run(Wear + "give HelmetLeather 48\nspawn Coins 2 0\npickup #2 auto\ninv\nquit");
+            Assert.Contains("pickup: picked up", Out(full, "pickup #2 auto"));
+            Assert.Contains("coins.v1=1 ", Out(full, "inv"));
         }
 
         [Fact]

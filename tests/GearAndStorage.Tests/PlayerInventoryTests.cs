@@ -57,8 +57,9 @@ namespace GearAndStorage.Tests
         public void P4_NormalArea()
         {
             var output = Start.Run("config Player InventoryRows 4\ngive Demister\nkey Tab\nclick player 0 0\nclick player 1 5\ngive HelmetLeather 32\ngive Wood 3\n"
-                + "click player 1 5 Drop\nkey Tab\npickup #2\ninv\nquit");
+                + "click player 1 5 Drop\nkey Tab\nspawn Resin 2 0\npickup #3 auto\npickup #2 auto\ninv\nquit");
             Assert.Contains("give: 0 Wood (3 did not fit)", output);
+            Assert.Equal("pickup #3 auto\npickup: nothing picked up", Out(output, "pickup #3 auto"));
             Assert.Contains("items 33 ", Out(output, "inv"));
             Assert.Contains("1,5 Demister \"Wisp light\" 1/1 GearAndStorage.slot=6", Out(output, "inv"));
         }
@@ -81,8 +82,8 @@ namespace GearAndStorage.Tests
         {
             var output = Start.Run("give Demister\ngive Wishbone\ngive Wishbone\nkey Tab\nclick player 0 0\nclick player 4 6\nclick player 1 0\nclick player 5 6\n"
                 + "rightclick player 2 0\nkey Tab\nwait 1\ninv\ngear\nkill #1\ngear\nquit");
-            Assert.Contains("5,6 Wishbone \"Wishbone\" 1/1 durability 198.9 equipped GearAndStorage.slot=11", Out(output, "inv"));
-            Assert.Contains("2,0 Wishbone \"Wishbone\" 1/1 durability 200\n", Out(output, "inv"));
+            Assert.Contains("5,6 Wishbone \"Wishbone\" 1/1 durability 98.9 equipped GearAndStorage.slot=11", Out(output, "inv"));
+            Assert.Contains("2,0 Wishbone \"Wishbone\" 1/1 durability 100\n", Out(output, "inv"));
             var gear = Out(output, "gear");
             Assert.Contains("equipped: Demister, Wishbone\n", gear);
             Assert.Contains("equipment 1 ", gear);

@@ -1,4 +1,4 @@
-// Stand-in for the game's developer console and the player's hands: each console command of standin.md acts
+// Stand-in for the game's developer console and the player's hands: each console command of the README acts
 // through the game's own methods (so the plugin's patches see it) and prints plain, greppable lines.
 using System;
 using System.Collections.Generic;
@@ -43,9 +43,14 @@ namespace StandIn
                         Out($"give: {given} {a[1]}" + (given < amount ? $" ({amount - given} did not fit)" : ""));
                         return true;
                     }
-                case "pickup" when n == 2:
-                    Out("pickup: " + (Me.Pickup(Find(a[1])) ? "picked up" : "nothing picked up"));
-                    return true;
+                case "pickup" when n == 2 || n == 3 && a[2] == "auto":
+                    {
+                        // The game's automatic pickup takes a drop only when the whole stack can be added.
+                        var go = Find(a[1]);
+                        bool fits = n == 2 || go.GetComponent<ItemDrop>() is ItemDrop drop && Me.GetInventory().CanAddItem(drop.m_itemData);
+                        Out("pickup: " + (fits && Me.Pickup(go) ? "picked up" : "nothing picked up"));
+                        return true;
+                    }
                 case "put" when n == 3 || n == 4:
                     {
                         var container = Find(a[1]).GetComponent<Container>() ?? throw new ArgumentException(a[1] + " is no container");
@@ -209,7 +214,7 @@ namespace StandIn
                     return false;
                 case "epicloot" when n >= 2:
                     {
-                        var terminal = Type.GetType("EpicLoot.Terminal, EpicLoot");
+                        var terminal = Chainloader.PluginInfos.TryGetValue("randyknapp.mods.epicloot", out var epicLoot) && epicLoot.Instance != null ? epicLoot.Instance.GetType().Assembly.GetType("EpicLoot.Terminal") : null;
                         if (terminal == null) { Out("epicloot: Epic Loot is not loaded (start with --epicloot)"); return false; }
                         object[] args = a[1] == "effects" && n == 2 ? new object[0] : a[1] == "count" && n == 3 ? new object[] { a[2] } : a[1] == "take" && n == 4 ? new object[] { a[2], Int(a[3]) } : null;
                         if (args == null) { Out("epicloot: effects | count NAME | take NAME AMOUNT"); return false; }
@@ -231,7 +236,7 @@ namespace StandIn
             }
         }
 
-        static readonly string[] Usage = { "spawn PREFAB [X Z]", "give ITEM [AMOUNT]", "pickup #ID", "put #ID ITEM [AMOUNT]", "move X Z", "rows N", "config SECTION KEY VALUE",
+        static readonly string[] Usage = { "spawn PREFAB [X Z]", "give ITEM [AMOUNT]", "pickup #ID [auto]", "put #ID ITEM [AMOUNT]", "move X Z", "rows N", "config SECTION KEY VALUE",
             "language NAME", "key COMBO", "scroll AMOUNT", "open #ID", "click GRID X Y [Select|Split|Move|Drop]", "rightclick GRID X Y [KEYS]", "outside ", "split AMOUNT",
             "stackall ", "button NAME", "release NAME", "gui TEXT", "type TEXT", "hover NAME|GRID X Y", "craft ITEM", "build PIECE X Z", "kill #ID", "buy ITEM PRICE",
             "teleport ", "hang #ID ITEM", "inv [#ID]", "gear ", "screen ", "ui ", "objects ", "stations ", "settings ", "epicloot effects|count NAME|take NAME AMOUNT", "skills ", "camera ", "quester [off|suppress|scope|killer ...]" };

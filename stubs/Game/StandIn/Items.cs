@@ -67,6 +67,7 @@ namespace StandIn
             foreach (var name in new[] { "Wishbone", "Demister" }) { shared[name].m_setName = "seeker"; shared[name].m_setSize = 2; shared[name].m_setStatusEffect = seeker; }
             shared["Wishbone"].m_useDurability = true;
             shared["Wishbone"].m_maxDurability = 100f;
+            items.First(i => i.name == "Wishbone").GetComponent<ItemDrop>().m_itemData.m_durability = 100f;
             shared["Wishbone"].m_durabilityDrain = 1f;
             shared["Wishbone"].m_eitrRegenModifier = 0.1f;
             shared["Demister"].m_movementModifier = 0.05f;

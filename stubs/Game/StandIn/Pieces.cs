@@ -171,7 +171,7 @@ namespace StandIn
         public static List<string> Stations() => CraftingStation.m_allStations.Where(s => s != null).Select(s =>
         {
             var p = s.transform.position;
-            return $"{Utils.GetPrefabName(s.gameObject)} {s.m_name} at ({p.x:0.#}, {p.z:0.#}) build range {s.GetStationBuildRange():0.#} marker {s.m_areaMarkerCircle?.m_radius ?? 0f:0.#}";
+            return $"{Utils.GetPrefabName(s.gameObject)} {s.m_name} at ({p.x:0.#}, {p.z:0.#}) build range {s.GetStationBuildRange():0.#} marker {s.m_areaMarkerCircle?.m_radius ?? 0f:0.#}" + (s.m_areaMarker != null && s.m_areaMarker.activeSelf ? " shown" : "");
         }).ToList();
     }
 }

@@ -190,8 +190,12 @@ public class Player : Humanoid
 
     public bool TryPlacePiece(Piece piece)
     {
-        if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, m_placePoint) == null)
-        { Message(MessageHud.MessageType.Center, "Requires a " + piece.m_craftingStation.m_name + " in range"); return false; }
+        if (piece.m_craftingStation != null)
+        {
+            var station = CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, m_placePoint);
+            if (station == null) { Message(MessageHud.MessageType.Center, "Requires a " + piece.m_craftingStation.m_name + " in range"); return false; }
+            station.ShowAreaMarker();
+        }
         if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild))
         { Message(MessageHud.MessageType.Center, "Missing requirements"); return false; }
         Instantiate(piece.gameObject, m_placePoint, Quaternion.identity).GetComponent<Piece>().SetCreator(GetPlayerID());
