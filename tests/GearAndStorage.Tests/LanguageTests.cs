@@ -11,9 +11,7 @@ namespace GearAndStorage.Tests
         [Fact]
         public void S2_EveryTextFollowsTheGameLanguage()
         {
-            var dir = Start.NewDir();
-            var quests = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config", "GearAndStorage", "Quests")).FullName;
-            File.WriteAllText(Path.Combine(quests, "quest_example.json"), "{'Quests':[{'ID':'gearandstorage_first_supplies','Title':'První zásoby'},{'ID':'more','PreReqID':'gearandstorage_first_supplies'}]}");
+            var dir = QuestTests.Dir(("Quests/quest_example.json", "{'Quests':[{'ID':'gearandstorage_first_supplies','Title':'První zásoby'},{'ID':'more','PreReqID':'gearandstorage_first_supplies'}]}"));
             var output = Start.Run(
                 "spawn piece_chest_wood 2 0\nput #2 Stone 1\ngive GaS_CoinPouch_1\n" +
                 "language Czech\ngive Stone 3\nkey B\nwait 0.3\ninv\nkey L\nscreen\nkey L\nsettings\n" +

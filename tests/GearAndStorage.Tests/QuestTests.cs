@@ -20,7 +20,7 @@ namespace GearAndStorage.Tests
 
         static string Data(string dir) => Path.Combine(dir, "BepInEx", "config", "GearAndStorage");
 
-        static string Dir(params (string name, string json)[] files)
+        internal static string Dir(params (string name, string json)[] files)
         {
             var dir = Start.NewDir();
             foreach (var (name, json) in files) File.WriteAllText(Directory.CreateDirectory(Path.Combine(Data(dir), Path.GetDirectoryName(name))).FullName + "/" + Path.GetFileName(name), json);
