@@ -47,9 +47,10 @@ namespace GearAndStorage
     {
       Pending p;
       if (!pending.TryGetValue(c, out p)) return true;
-      // Ownership alone is not enough: loading only once the local data has reached the revision
-      // the holder saved avoids reading the inventory from older data.
-      if (p.Granted && c.m_nview.IsOwner() && c.m_nview.GetZDO().DataRevision >= p.Revision) { c.Load(); pending.Remove(c); return true; }
+      // After a grant, ownership alone is not enough: loading only once the local data has reached
+      // the revision the holder saved avoids reading the inventory from older data. Ownership that
+      // came without a grant (the holder left before answering) ends the request.
+      if (c.m_nview.IsOwner() && (!p.Granted || c.m_nview.GetZDO().DataRevision >= p.Revision)) { c.Load(); pending.Remove(c); return true; }
       return false;
     }
 

@@ -292,8 +292,10 @@ namespace GearAndStorage
             static bool Prefix(Inventory __instance, ItemDrop.ItemData item, int x, int y, ref bool __result)
             {
                 // Targets in the normal rows pass through unchanged; a slot-row cell accepts only
-                // an item valid for that cell's slot.
-                if (!TryState(__instance, out var state) || state.Loading || y < state.NormalRows) return true;
+                // an item valid for that cell's slot. While loading, the grid grows to each saved
+                // cell, so slot rows saved below recovery rows are loaded too.
+                if (TryState(__instance, out var state) && state.Loading) __instance.m_height = Math.Max(__instance.m_height, y + 1);
+                if (state == null || state.Loading || y < state.NormalRows) return true;
                 int slot = SlotAt(state, x, y);
                 if (ValidSlot(item, slot)) return true;
                 __result = false; return false;

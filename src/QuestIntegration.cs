@@ -35,7 +35,7 @@ public static class QuestIntegration
         Active == null ? null : QuestSystem.Book.Progress.ActiveAttemptID;
 
     public static int Count(Core.QuestObjective objective) =>
-        Active == null ? 0 : QuestSystem.Book.Count(Active, objective, true);
+        Active == null ? 0 : QuestSystem.Book.Count(Active, objective, !Active.GatherReqs.Contains(objective));
 
     /// <summary>
     /// Handlers run in subscription order and the first non-null result wins. If every handler
@@ -237,7 +237,7 @@ internal static class QuestNetwork
         if (peer == null) return;
         var pkg = new ZPackage();
         // Write order must match the GearAndStorage.ScopedQuestCredit handler.
-        pkg.Write(credit.QuestID); pkg.Write(credit.AttemptID); pkg.Write(credit.Prefab);
+        pkg.Write(credit.QuestID ?? ""); pkg.Write(credit.AttemptID ?? ""); pkg.Write(credit.Prefab);
         peer.m_rpc.Invoke("GearAndStorage.ScopedQuestCredit", pkg);
     }
 

@@ -233,6 +233,7 @@ internal static class QuestSystem
         /// Before and only adjust the depth.
         /// </summary>
         private static int gatherDepth;
+        [HarmonyPriority(Priority.First)]
         private static void Prefix(Inventory __instance, out Scope __state)
         {
             __state = null;

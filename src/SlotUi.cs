@@ -248,6 +248,10 @@ namespace GearAndStorage
                 // A swap must also fit the other way: the displaced item has to be valid in the
                 // dragged item's old cell.
                 if (item != null && item != __instance.m_dragItem && !CanPlace(__instance.m_dragInventory, item, __instance.m_dragItem.m_gridPos)) return false;
+                // Gear dropped on its occupied slot replaces the worn item: that item is taken off
+                // first, so the game does not put it on again after the swap.
+                if (item != null && item != __instance.m_dragItem && item.m_equipped && PlayerSlots.TryState(grid.GetInventory(), out var state)
+                    && LayoutPlanner.IsEquipment(PlayerSlots.SlotAt(state, pos.x, pos.y))) state.Player.UnequipItem(item, false);
                 return true;
             }
         }

@@ -16,6 +16,10 @@ namespace GearAndStorage.Tests
             Assert.Contains("8x9 items 50 ", Out(output, "inv"));
             Assert.Contains("8x10 items 50 ", Out(output, "inv", 1));
             Assert.Contains("8x10 items 50 ", Start.Run("inv\nquit", "--dir", dir));
+            var full = Start.NewDir();
+            Start.Run("config Player InventoryRows 9\ngive Honey\ngive Bread\nkey Tab\nclick player 0 8\nclick player 0 10\nclick player 1 8\nclick player 1 10\nkey Tab\n"
+                + "give HelmetLeather 72\nconfig QuickSlots Count 1\nquit", "--dir", full);
+            Assert.Contains("0,11 Honey \"Honey\" 1/50 GearAndStorage.slot=5", Start.Run("inv\nquit", "--dir", full));
         }
 
         [Fact]
@@ -91,6 +95,9 @@ namespace GearAndStorage.Tests
             foreach (var effect in new[] { "Demister", "Wishbone", "SetEffect_Seeker" }) Assert.Contains(effect, gear.Split("status effects: ")[1]);
             Assert.Contains("equipped: \n", Out(output, "gear", 1));
             Assert.EndsWith("status effects: ", Out(output, "gear", 1));
+            var swap = Start.Run("give Demister\ngive Wishbone\ngive BeltStrength\nkey Tab\nclick player 0 0\nclick player 4 6\nclick player 1 0\nclick player 5 6\n"
+                + "click player 2 0\nclick player 4 6\nframes 1\ngear\nquit");
+            Assert.Contains("equipped: Wishbone, BeltStrength\n", Out(swap, "gear"));
         }
 
         [Fact]

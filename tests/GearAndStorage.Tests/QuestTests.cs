@@ -96,24 +96,25 @@ namespace GearAndStorage.Tests
         [Fact]
         public void Q4_ProgressAndRewards()
         {
-            var dir = Dir(("Quests/quest_1_meadows.json", Meadows), ("Progress/progress_Player1.json", "{'AcceptedQuestIDs':['m_wood'],'GatherCounts':{'m_wood:Wood':9}}"));
+            var dir = Dir(("Quests/quest_1_meadows.json", Meadows.Replace("'Neck','Amount':1}]", "'Neck','Amount':1}],'GatherReqs':[{'Prefab':'Coins','Amount':30}]")),
+                ("Progress/progress_Player1.json", "{'AcceptedQuestIDs':['m_wood'],'GatherCounts':{'m_wood:Wood':9}}"));
             var first = Run(dir, "frames 1\ngive GaS_CoinPouch_1\nkey Tab\nclick player 0 0\nclick player 7 6\nkey Tab\nkey L\ngui Automatically\nkey L\n"
                 + "give Wood 1\nwait 1.1\ninv\nskills\nspawn Greyling\nkill #2\nquester\nquit");
             Ordered(first, "Imported quest progress for Player1", "7,6 GaS_CoinPouch_1 \"Meadows pouch\" 1/1 equipped GearAndStorage.pouch.coins.v1=25", "skill WoodCutting level 3",
                 "quester: loaded True active m_grey", "quester: Greyling 1/2");
             Assert.Contains("Stone \"Stone\" 3/50", first);
-            var second = Run(dir, "frames 1\nquester\nspawn Greyling\nkill #2\nwait 1.1\ninv\nquester\nkey L\nscreen\nquit");
-            Ordered(second, "quester: Greyling 1/2", "Wood \"Wood\" 6/50", "active m_neck", "COMPLETED", "Label: Firewood", "Label: Greyling hunt");
+            var second = Run(dir, "frames 1\nquester\nspawn Greyling\nkill #2\nwait 1.1\ninv\nquester\nkey L\nscreen\nkey L\ngive Coins 20\nscreen\nquit");
+            Ordered(second, "quester: Greyling 1/2", "Wood \"Wood\" 6/50", "active m_neck", "COMPLETED", "Label: Firewood", "Label: Greyling hunt", "> give Coins 20", "Gather: Coins  20 / 30");
             Assert.DoesNotContain("Imported", second);
         }
 
         [Fact]
         public void Q5_IntegrationApi()
         {
-            var output = Run(Dir(("Quests/quest_k.json", "{'Quests':[{'ID':'k','KillReqs':[{'Prefab':'Greyling','Amount':5}]}]}")),
-                "frames 1\nkey L\ngui Accept\nkey L\nquester\n" + string.Concat(Enumerable.Repeat("spawn Greyling\n", 5))
+            var output = Run(Dir(("Quests/quest_k.json", "{'Quests':[{'ID':'k','KillReqs':[{'Prefab':'Greyling','Amount':5}],'GatherReqs':[{'Prefab':'Wood','Amount':3}]}]}")),
+                "frames 1\nkey L\ngui Accept\nkey L\ngive Wood 2\nquester\n" + string.Concat(Enumerable.Repeat("spawn Greyling\n", 5))
                 + "kill #2\nquester suppress\nkill #3\nquester scope 0 k stale\nkill #4\nquester scope 1001\nkill #5\nquester killer 999\nkill #6\nquester\nquit");
-            Ordered(output, "quester: loaded True active k attempt ", "quester: Greyling 0/5", "Greyling kill suppressed", "quester: Greyling 3/5");
+            Ordered(output, "quester: loaded True active k attempt ", "quester: Greyling 0/5", "quester: Wood 2/3", "Greyling kill suppressed", "quester: Greyling 3/5");
         }
 
         // The plugin's own quest rules, loaded as the start loads it.

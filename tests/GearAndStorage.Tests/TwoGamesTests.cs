@@ -78,11 +78,13 @@ namespace GearAndStorage.Tests
             {
                 foreach (var line in new[] { "join", "key L", "gui Accept", "key L", "spawn Neck 2 2", "kill #2:2", "frames 3", "quester" }) yield return line;
                 var attempt = Found(output.ToString(), @"attempt (\w+)").Last();
-                foreach (var line in new[] { "use 1", "quester scope 1002 hunt " + attempt, "spawn Neck 3 3", "kill #2", "frames 3", "use 2", "quester" }) yield return line;
+                foreach (var line in new[] { "use 1", "quester scope 1002 hunt " + attempt, "spawn Neck 3 3", "kill #2", "frames 3", "use 2", "quester",
+                    "use 1", "quester scope 1002 hunt", "spawn Neck 4 4", "kill #3", "frames 3", "use 2", "quester" }) yield return line;
             }
             var text = Run(dir, Steps);
             Assert.DoesNotContain("gui: no button", text);
-            Assert.Equal(["1/3", "2/3"], Found(text, @"\[2\] quester: Neck (\S+)"));
+            Assert.Equal(["1/3", "2/3", "2/3"], Found(text, @"\[2\] quester: Neck (\S+)"));
+            Assert.DoesNotContain("kill: ", text);
         }
 
         [Fact]
@@ -133,9 +135,13 @@ namespace GearAndStorage.Tests
                 use 1
                 inv #3
                 inv #4
+                build piece_chest_wood 4 4
+                leave
+                craft HelmetLeather
                 quit
                 """);
             Assert.Equal(["not crafted", "not crafted", "crafted"], Found(output, @"\[2\] craft: HelmetLeather (.+)"));
+            Assert.Contains("\n> craft HelmetLeather\ncraft: HelmetLeather crafted", output.Replace("\r", ""));
             Assert.Contains("[2] message Center: Stored 3 item(s) in 1 chest(s). Skipped chests: 1.", output);
             Assert.Contains("[2] message Center: Stored 4 item(s) in 1 chest(s).", output);
             Assert.Matches(@"DeerHide "".*"" 9/", output);

@@ -58,7 +58,7 @@ namespace Quester
             {
                 var active = Get("Active");
                 yield return $"quester: loaded {Get("IsLoaded")} active {(active == null ? "-" : Field(active, "ID"))} attempt {Get("AttemptID") ?? "-"}";
-                if (active != null) foreach (var o in (System.Collections.IEnumerable)Field(active, "KillReqs")) yield return $"quester: {Field(o, "Prefab")} {api.GetMethod("Count").Invoke(null, new[] { o })}/{Field(o, "Amount")}";
+                if (active != null) foreach (var list in new[] { "KillReqs", "GatherReqs" }) foreach (var o in (System.Collections.IEnumerable)Field(active, list)) yield return $"quester: {Field(o, "Prefab")} {api.GetMethod("Count").Invoke(null, new[] { o })}/{Field(o, "Amount")}";
                 yield break;
             }
             if (a[0] != "off" && a[0] != "suppress" && a[0] != "scope" && a[0] != "killer" || a.Length > 4) { yield return "quester: off | suppress | scope|killer [PLAYERID [QUESTID [ATTEMPTID]]]"; yield break; }
