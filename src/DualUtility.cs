@@ -46,7 +46,7 @@ internal static class DualUtility
             int tag = PlayerSlots.Tag(item);
             // An item goes to the extra slot if it is tagged for it, or if it is not tagged
             // Utility while the primary slot is taken and the extra slot is free.
-            bool wantsExtra = tag == PlayerSlots.BackpackUtility || (tag != PlayerSlots.Utility && player.m_utilityItem is not null && state.Extra is null);
+            bool wantsExtra = tag == PlayerSlots.SecondUtility || (tag != PlayerSlots.Utility && player.m_utilityItem is not null && state.Extra is null);
             ItemDrop.ItemData target = wantsExtra ? player.m_utilityItem : state.Extra;
             // The item in the other slot must not share this name, so two identical utility items
             // cannot be worn.
@@ -58,7 +58,7 @@ internal static class DualUtility
         /// The tag records which slot the item ended in, so recovery can re-equip it there later.
         /// </summary>
         private static void Postfix(Humanoid __instance, ItemDrop.ItemData item, bool __result, Swap __state)
-        { if (__result && __instance is Player && PlayerSlots.EquipmentIndex(item) == PlayerSlots.Utility) PlayerSlots.SetTag(item, __state is null ? PlayerSlots.Utility : PlayerSlots.BackpackUtility); }
+        { if (__result && __instance is Player && PlayerSlots.EquipmentIndex(item) == PlayerSlots.Utility) PlayerSlots.SetTag(item, __state is null ? PlayerSlots.Utility : PlayerSlots.SecondUtility); }
         /// <summary>
         /// Finalizer runs even when equip throws, so the swap is always undone.
         /// </summary>

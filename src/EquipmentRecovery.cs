@@ -49,7 +49,7 @@ internal static class EquipmentRecovery
         PlayerSlots.Legs => player.m_legItem,
         PlayerSlots.Shoulders => player.m_shoulderItem,
         PlayerSlots.Utility => player.m_utilityItem,
-        PlayerSlots.BackpackUtility => DualUtility.Extra(player),
+        PlayerSlots.SecondUtility => DualUtility.Extra(player),
         PlayerSlots.PouchTag => CoinPouches.Equipped(player),
         PlayerSlots.Trinket => player.m_trinketItem,
         _ => null

@@ -27,7 +27,7 @@ namespace GearAndStorage
         /// </summary>
         static readonly ConditionalWeakTable<Inventory, State> States = new ConditionalWeakTable<Inventory, State>();
         internal const string SlotKey = "GearAndStorage.slot";
-        internal const int None = -1, Head = 0, Chest = 1, Legs = 2, Shoulders = 3, Utility = 4, BackpackUtility = 11, Trinket = 12, PouchTag = 13;
+        internal const int None = -1, Head = 0, Chest = 1, Legs = 2, Shoulders = 3, Utility = 4, SecondUtility = 11, Trinket = 12, PouchTag = 13;
         /// <summary>
         /// Counts active StackAll calls from a tracked player inventory; while it is above zero,
         /// slot-tagged items are refused by AddPatch.
