@@ -92,16 +92,16 @@ namespace GearAndStorage
         /// </summary>
         internal static int EquipmentIndex(ItemDrop.ItemData item)
         {
-            if (CoinPouches.IsPouch(item)) return 13;
+            if (CoinPouches.IsPouch(item)) return PouchTag;
             switch (item.m_shared.m_itemType)
             {
-                case ItemDrop.ItemData.ItemType.Helmet: return 0;
-                case ItemDrop.ItemData.ItemType.Chest: return 1;
-                case ItemDrop.ItemData.ItemType.Legs: return 2;
-                case ItemDrop.ItemData.ItemType.Shoulder: return 3;
-                case ItemDrop.ItemData.ItemType.Utility: return 4;
-                case ItemDrop.ItemData.ItemType.Trinket: return 12;
-                default: return -1;
+                case ItemDrop.ItemData.ItemType.Helmet: return Head;
+                case ItemDrop.ItemData.ItemType.Chest: return Chest;
+                case ItemDrop.ItemData.ItemType.Legs: return Legs;
+                case ItemDrop.ItemData.ItemType.Shoulder: return Shoulders;
+                case ItemDrop.ItemData.ItemType.Utility: return Utility;
+                case ItemDrop.ItemData.ItemType.Trinket: return Trinket;
+                default: return None;
             }
         }
 
@@ -109,7 +109,7 @@ namespace GearAndStorage
         /// Missing or unparsable tags read as -1, meaning no slot.
         /// </summary>
         internal static int Tag(ItemDrop.ItemData item)
-        { return item != null && item.m_customData.TryGetValue(SlotKey, out var raw) && int.TryParse(raw, out var slot) ? slot : -1; }
+        { return item != null && item.m_customData.TryGetValue(SlotKey, out var raw) && int.TryParse(raw, out var slot) ? slot : None; }
         internal static void SetTag(ItemDrop.ItemData item, int slot)
         { if (slot < 0) item.m_customData.Remove(SlotKey); else item.m_customData[SlotKey] = slot.ToString(); }
         /// <summary>
@@ -117,27 +117,27 @@ namespace GearAndStorage
         /// utility items and negative slots are never valid.
         /// </summary>
         internal static bool ValidSlot(ItemDrop.ItemData item, int slot) =>
-            slot == 13 ? CoinPouches.IsPouch(item) :
-            slot == 12 ? EquipmentIndex(item) == 12 :
-            slot == 11 ? EquipmentIndex(item) == 4 :
-            slot >= 0 && slot < 5 + Plugin.QuickCount.Value &&
-            (slot >= 5 || EquipmentIndex(item) == slot);
+            slot == PouchTag ? CoinPouches.IsPouch(item) :
+            slot == Trinket ? EquipmentIndex(item) == Trinket :
+            slot == SecondUtility ? EquipmentIndex(item) == Utility :
+            slot >= 0 && slot < LayoutPlanner.EquipmentCount + Plugin.QuickCount.Value &&
+            (slot >= LayoutPlanner.EquipmentCount || EquipmentIndex(item) == slot);
         /// <summary>
         /// Example with NormalRows 6: slot 2 maps to (2,6), slot 13 to (7,6), and quick slot 7 to
         /// (2,7).
         /// </summary>
         internal static Vector2i Position(State state, int slot)
-        { return new Vector2i(slot == 13 ? 7 : slot == 12 ? 6 : slot == 11 ? 5 : slot < 5 ? slot : slot - 5, state.NormalRows + (LayoutPlanner.IsEquipment(slot) ? 0 : 1)); }
+        { return new Vector2i(slot == PouchTag ? 7 : slot == Trinket ? 6 : slot == SecondUtility ? 5 : slot < LayoutPlanner.EquipmentCount ? slot : slot - LayoutPlanner.EquipmentCount, state.NormalRows + (LayoutPlanner.IsEquipment(slot) ? 0 : 1)); }
         /// <summary>
         /// Inverse of Position; cells in the slot rows that map to no slot return -1.
         /// </summary>
         internal static int SlotAt(State state, int x, int y)
         {
-            if (y == state.NormalRows && x >= 0 && x < 5) return x;
-            if (y == state.NormalRows && x == 5) return 11;
-            if (y == state.NormalRows && x == 6) return 12;
-            if (y == state.NormalRows && x == 7) return 13;
-            return y == state.NormalRows + 1 && x >= 0 && x < Plugin.QuickCount.Value ? 5 + x : -1;
+            if (y == state.NormalRows && x >= 0 && x < LayoutPlanner.EquipmentCount) return x;
+            if (y == state.NormalRows && x == 5) return SecondUtility;
+            if (y == state.NormalRows && x == 6) return Trinket;
+            if (y == state.NormalRows && x == 7) return PouchTag;
+            return y == state.NormalRows + 1 && x >= 0 && x < Plugin.QuickCount.Value ? LayoutPlanner.EquipmentCount + x : None;
         }
         internal static ItemDrop.ItemData GetSlot(Player player, int slot) =>
             player.GetInventory().GetAllItems().FirstOrDefault(x => Tag(x) == slot);
@@ -168,9 +168,9 @@ namespace GearAndStorage
                 // Equipped items are forced into their equipment slot; the extra utility item goes
                 // to 11.
                 if(item.m_equipped&&EquipmentIndex(item)>=0)
-                    slot=object.ReferenceEquals(item,DualUtility.Extra(player))?11:
+                    slot=object.ReferenceEquals(item,DualUtility.Extra(player))?SecondUtility:
                         EquipmentIndex(item);
-                if(!ValidSlot(item,slot))slot=-1;
+                if(!ValidSlot(item,slot))slot=None;
                 layout.Add(new LayoutItem
                 {
                     Id=index,X=item.m_gridPos.x,Y=item.m_gridPos.y,Slot=slot,

@@ -118,7 +118,7 @@ namespace GearAndStorage
             {
                 if (!QuickSlotInput.IsDown(Keys[i].Value)) continue;
                 // Hotkey i uses quick slot 5+i.
-                var item = PlayerSlots.GetSlot(player, 5 + i);
+                var item = PlayerSlots.GetSlot(player, GearAndStorage.Core.LayoutPlanner.EquipmentCount + i);
                 if (item != null) player.UseItem(player.GetInventory(), item, false);
             }
         }

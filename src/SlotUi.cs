@@ -109,10 +109,10 @@ namespace GearAndStorage
                         if (rect.parent != overlay) rect.SetParent(overlay, false);
                         rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
                         rect.pivot = new Vector2(0.5f, 0.5f);
-                        var quickSlot = slot - 5;
+                        var quickSlot = slot - LayoutPlanner.EquipmentCount;
                         // Gear slots 11–13 reuse layout and label entries 5–7, and slots 0–4 map
                         // to themselves. Quick slots start at slot 5.
-                        var oldEquipmentSlot = slot == 13 ? 7 : slot == 12 ? 6 : slot == 11 ? 5 : slot;
+                        var oldEquipmentSlot = slot == PlayerSlots.PouchTag ? 7 : slot == PlayerSlots.Trinket ? 6 : slot == PlayerSlots.SecondUtility ? 5 : slot;
                         // Quick slots fill three per row from row 4.6, so quick slot 4 lands at
                         // (1, 5.6).
                         var position = LayoutPlanner.IsEquipment(slot) ? GearPositions[oldEquipmentSlot] : new Vector2(quickSlot % 3, 4.6f + quickSlot / 3);
@@ -121,7 +121,7 @@ namespace GearAndStorage
                         rect.anchoredPosition = new Vector2(8 + __instance.m_elementSpace * (0.5f + position.x), -8 - __instance.m_elementSpace * (0.5f + position.y));
                         // A filled coin pouch slot (13) shows its balance with thousand separators
                         // instead of a label.
-                        label.text = slot == 13 && inventory.GetItemAt(x, y) != null ? CoinPouches.Balance(inventory.GetItemAt(x, y)).ToString("N0") : LayoutPlanner.IsEquipment(slot) ? GaS.L.T(Labels[oldEquipmentSlot]) : KeyLabel(Plugin.Keys[quickSlot].Value);
+                        label.text = slot == PlayerSlots.PouchTag && inventory.GetItemAt(x, y) != null ? CoinPouches.Balance(inventory.GetItemAt(x, y)).ToString("N0") : LayoutPlanner.IsEquipment(slot) ? GaS.L.T(Labels[oldEquipmentSlot]) : KeyLabel(Plugin.Keys[quickSlot].Value);
                         var labelRect = label.rectTransform;
                         labelRect.anchorMin = new Vector2(0f, 1f); labelRect.anchorMax = new Vector2(1f, 1f);
                         labelRect.pivot = new Vector2(0.5f, 1f); labelRect.anchoredPosition = new Vector2(0f, -3f);
@@ -195,7 +195,7 @@ namespace GearAndStorage
                 // GUI coordinates run top-down, so the bottom-up origin is flipped here.
                 var rect = new Rect(origin.x + i * 58f, Screen.height - origin.y - 54f, 54f, 54f);
                 GUI.Box(rect, GUIContent.none);
-                var item = PlayerSlots.GetSlot(player, 5 + i);
+                var item = PlayerSlots.GetSlot(player, LayoutPlanner.EquipmentCount + i);
                 if (item != null && item.GetIcon() != null)
                 {
                     var icon = item.GetIcon();
@@ -230,7 +230,7 @@ namespace GearAndStorage
             foreach (var item in inventory.GetAllItems())
             {
                 var slot = PlayerSlots.SlotAt(state, item.m_gridPos.x, item.m_gridPos.y);
-                PlayerSlots.SetTag(item, PlayerSlots.ValidSlot(item, slot) ? slot : -1);
+                PlayerSlots.SetTag(item, PlayerSlots.ValidSlot(item, slot) ? slot : PlayerSlots.None);
                 if (LayoutPlanner.IsEquipment(slot) && PlayerSlots.ValidSlot(item, slot) && !item.m_equipped)
                     state.Player.EquipItem(item, true);
             }
