@@ -28,7 +28,7 @@ internal static class CoinPouchUi
         balance = 0;
         return player != null && !player.IsDead() && !player.m_isLoading && !player.IsTeleporting() &&
             sourcePouch is not null && CoinPouches.Equipped(player) == sourcePouch && CoinPouches.Read(sourcePouch, out balance) &&
-            count > 0 && count <= balance && count <= 10000;
+            count > 0 && count <= balance && count <= CoinPouchState.StackSize;
     }
     private static bool IsPreview(Inventory inv) => preview is not null && inv == preview;
     private static void Clear(InventoryGui gui) => gui.SetupDragItem(null, null, 1);
@@ -124,7 +124,7 @@ internal static class CoinPouchUi
         GameObject prefab = ObjectDB.instance.GetItemPrefab("Coins");
         ItemDrop.ItemData virtualCoin = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         virtualCoin.m_dropPrefab = prefab;
-        virtualCoin.m_stack = Math.Min(balance, 10000);
+        virtualCoin.m_stack = Math.Min(balance, CoinPouchState.StackSize);
         virtualCoin.m_worldLevel = pouch.m_worldLevel;
         sourcePouch = pouch;
         preview = new Inventory("GaS.CoinPouchCursor", null, 1, 1);
@@ -161,7 +161,7 @@ internal static class CoinPouchUi
         int attemptAmount = gui.m_dragAmount;
         // The amount is capped to the room left in the target stack. With 9500 coins there and
         // 2000 dragged, 500 are placed and 1500 stay on the cursor.
-        if (existing is not null) attemptAmount = Math.Min(attemptAmount, Math.Max(0, 10000 - existing.m_stack));
+        if (existing is not null) attemptAmount = Math.Min(attemptAmount, Math.Max(0, CoinPouchState.StackSize - existing.m_stack));
         if (!Transfer(player, target, pos, attemptAmount)) return;
         int remaining = gui.m_dragAmount - attemptAmount;
         if (remaining == 0) { Clear(gui); return; }
@@ -180,7 +180,7 @@ internal static class CoinPouchUi
         ItemDrop.ItemData existing = target.GetItemAt(pos.x, pos.y);
         // Only an ordinary coin stack of the same world level can be topped up, and never above
         // 10000. Anything else refuses rather than swapping.
-        if (existing is not null && (!CoinPouches.OrdinaryCoin(existing) || existing.m_worldLevel != sourcePouch.m_worldLevel || existing.m_stack + count > 10000)) return false;
+        if (existing is not null && (!CoinPouches.OrdinaryCoin(existing) || existing.m_worldLevel != sourcePouch.m_worldLevel || existing.m_stack + count > CoinPouchState.StackSize)) return false;
         // A clone is placed so the virtual item stays on the cursor.
         ItemDrop.ItemData placed = preview.m_inventory[0].Clone();
         placed.m_stack = count; placed.m_gridPos = pos;

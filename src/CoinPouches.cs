@@ -25,12 +25,12 @@ internal static class CoinPouches
     /// A pouch without a stored balance passes a null raw value on. CoinPouchState.TryRead decides
     /// whether that counts as readable.
     /// </summary>
-    internal static bool Read(ItemDrop.ItemData? item, out int balance) { balance = 0; if (!IsPouch(item)) return false; item!.m_customData.TryGetValue("GearAndStorage.pouch.coins.v1", out var raw); return CoinPouchState.TryRead(raw, out balance); }
+    internal static bool Read(ItemDrop.ItemData? item, out int balance) { balance = 0; if (!IsPouch(item)) return false; item!.m_customData.TryGetValue(CoinPouchState.BalanceKey, out var raw); return CoinPouchState.TryRead(raw, out balance); }
     internal static int Balance(ItemDrop.ItemData? item) => Read(item, out var v) ? v : 0;
     /// <summary>
     /// The invariant culture keeps the stored text parseable whatever the player's locale is.
     /// </summary>
-    internal static void Set(ItemDrop.ItemData item, int balance) => item.m_customData["GearAndStorage.pouch.coins.v1"] = balance.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    internal static void Set(ItemDrop.ItemData item, int balance) => item.m_customData[CoinPouchState.BalanceKey] = balance.ToString(System.Globalization.CultureInfo.InvariantCulture);
     internal static ItemDrop.ItemData? Equipped(Player? p) => p == null ? null : p.GetInventory().m_inventory.FirstOrDefault(i => i.m_equipped && PlayerSlots.Tag(i) == PlayerSlots.PouchTag && IsPouch(i));
     internal static ItemDrop.ItemData? Wallet(Inventory inv)
     {
@@ -95,7 +95,7 @@ internal static class CoinPouches
         var inv = player.GetInventory();
         // The amount must be 1..10000, no more than the balance, and the pouch must be the
         // equipped one.
-        if (amount <= 0 || amount > 10000 || Equipped(player) != pouch || !Read(pouch, out var balance) || amount > balance) return false;
+        if (amount <= 0 || amount > CoinPouchState.StackSize || Equipped(player) != pouch || !Read(pouch, out var balance) || amount > balance) return false;
         var prefab = ObjectDB.instance.GetItemPrefab("Coins");
         var coin = prefab.GetComponent<ItemDrop>().m_itemData.Clone(); coin.m_dropPrefab = prefab; coin.m_worldLevel = pouch.m_worldLevel; coin.m_stack = amount;
         if (position is { } at)
@@ -107,7 +107,7 @@ internal static class CoinPouches
             {
                 // Merging only into an ordinary coin stack of the same world level, and the result
                 // must stay at or below 10000.
-                if (!OrdinaryCoin(existing) || existing.m_worldLevel != coin.m_worldLevel || existing.m_stack + amount > 10000) return false;
+                if (!OrdinaryCoin(existing) || existing.m_worldLevel != coin.m_worldLevel || existing.m_stack + amount > CoinPouchState.StackSize) return false;
                 existing.m_stack += amount;
             }
             else { coin.m_gridPos = at; inv.m_inventory.Add(coin); }
@@ -126,7 +126,7 @@ internal static class CoinPouches
         /// 50 + 0 accepts up to 250.
         /// </summary>
         static void Postfix(Inventory __instance, ItemDrop.ItemData item, int stack, ref bool __result)
-        { if (__result || !OrdinaryCoin(item) || !PlayerSlots.TryState(__instance, out var state) || state.Loading) return; var requested = stack <= 0 ? item.m_stack : stack; __result = RewardRoom(__instance) + __instance.FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + __instance.GetEmptySlots() * 10000 >= requested; }
+        { if (__result || !OrdinaryCoin(item) || !PlayerSlots.TryState(__instance, out var state) || state.Loading) return; var requested = stack <= 0 ? item.m_stack : stack; __result = RewardRoom(__instance) + __instance.FindFreeStackSpace(item.m_shared.m_name, item.m_worldLevel) + __instance.GetEmptySlots() * CoinPouchState.StackSize >= requested; }
     }
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), typeof(ItemDrop.ItemData))]
     static class Pickup

@@ -70,7 +70,7 @@ internal static class StackSettings
         // Coins always get 10000, whatever the percent, and are never tracked.
         if (shared.m_name == "$item_coins")
         {
-            shared.m_maxStackSize = 10000;
+            shared.m_maxStackSize = CoinPouchState.StackSize;
             return;
         }
         if (!known.TryGetValue(shared, out var state))
