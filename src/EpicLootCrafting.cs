@@ -19,13 +19,13 @@ internal static class EpicLootCrafting
             { Plugin.Log.LogWarning("Epic Loot inventory API unavailable; chest integration skipped."); return; }
             // The unregister handle is kept only after registration succeeds, so Shutdown does
             // nothing otherwise.
-            if ((bool)register.Invoke(null, new object[]{ "cysaza.GearAndStorage", new Func<System.Collections.Generic.List<ItemDrop.ItemData>>(Items), new Func<string,int>(Count), new Func<string,int,int>(Remove), new Func<ItemDrop.ItemData,int,int>(RemoveExact)}))
+            if ((bool)register.Invoke(null, new object[]{ Plugin.Id, new Func<System.Collections.Generic.List<ItemDrop.ItemData>>(Items), new Func<string,int>(Count), new Func<string,int,int>(Remove), new Func<ItemDrop.ItemData,int,int>(RemoveExact)}))
             { unregister = api.GetMethod("UnregisterInventoryProvider", new[]{ typeof(string) }); Plugin.Log.LogInfo("Epic Loot optional crafting-material provider registered."); }
         }
         catch (Exception ex) { Plugin.Log.LogWarning("Epic Loot integration skipped: " + ex.GetBaseException().Message); }
     }
     internal static void Shutdown()
-    { try { unregister?.Invoke(null, new object[]{ "cysaza.GearAndStorage" }); } catch (Exception ex) { Plugin.Log.LogWarning(ex.GetBaseException().Message); } unregister = null; }
+    { try { unregister?.Invoke(null, new object[]{ Plugin.Id }); } catch (Exception ex) { Plugin.Log.LogWarning(ex.GetBaseException().Message); } unregister = null; }
     private static bool Material(ItemDrop.ItemData item) => item?.m_shared is not null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material;
     /// <summary>
     /// Only Material items from the external chests are offered.

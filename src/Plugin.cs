@@ -83,7 +83,7 @@ namespace GearAndStorage
             // active is set only after patching, so LateUpdate and OnGUI do nothing when startup
             // was refused.
             harmony=new Harmony(Id); harmony.PatchAll(typeof(Plugin).Assembly); EpicLootCrafting.Initialize(); active=true;
-            Logger.LogInfo("GearAndStorage 0.5.17 loaded: independent storage, equipment and quick slots.");
+            Logger.LogInfo("GearAndStorage " + Version + " loaded: independent storage, equipment and quick slots.");
         }
         void LateUpdate()
         {

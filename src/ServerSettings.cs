@@ -10,7 +10,7 @@ namespace GearAndStorage
  internal static class ServerSettings
  {
   internal static bool Locked=>remote.Count>0;
-  private const string Version="0.5.17";
+  private const string Version=Plugin.Version;
   private const string Hello="GearAndStorage.Hello";
   private const string Settings="GearAndStorage.Settings";
   private static ConfigFile config;
@@ -120,7 +120,7 @@ namespace GearAndStorage
   private static void Reject(ZRpc rpc)
   {
    Plugin.Log.LogError("GearAndStorage "+Version+" is required on the server and every client.");
-   if(IsServer)rpc.Invoke("Error",3);else ZNet.m_connectionStatus=ZNet.ConnectionStatus.ErrorVersion;
+   if(IsServer)rpc.Invoke("Error",(int)ZNet.ConnectionStatus.ErrorVersion);else ZNet.m_connectionStatus=ZNet.ConnectionStatus.ErrorVersion;
    var peer=ZNet.instance.GetPeer(rpc);
    if(peer!=null)ZNet.instance.Disconnect(peer);
   }
