@@ -333,10 +333,9 @@ internal static class QuestUi
         editingSearch = GUI.GetNameOfFocusedControl() == "GearAndStorage.QuestSearch";
         if (!string.IsNullOrEmpty(QuestSystem.Notice)) GUILayout.Label(QuestSystem.Notice, small);
         var matches = progress.Matches(search);
-        const int size = 8;
         // This is ceiling division with at least one page. For example, 17 matches give 3 pages,
         // and 0 matches give 1 page, so page stays 0.
-        var count = Math.Max(1, (matches.Length + size - 1) / size);
+        var count = Math.Max(1, (matches.Length + QuestLineProgress.PageSize - 1) / QuestLineProgress.PageSize);
         // This pulls the page back into range when a search or progress change shrinks the match
         // list.
         page = Math.Min(page, count - 1);
@@ -362,7 +361,7 @@ internal static class QuestUi
                 if (GUILayout.Button(GaS.L.T("Zrušit nedostupný quest"), button))
                     QuestSystem.Abandon();
             }
-            foreach (var q in matches.Skip(page * size).Take(size))
+            foreach (var q in matches.Skip(page * QuestLineProgress.PageSize).Take(QuestLineProgress.PageSize))
             {
                 GUILayout.BeginVertical("box");
                 // The number is the quest's position in the whole line, not in the filtered page.
