@@ -24,7 +24,7 @@ namespace GearAndStorage
       {
         Container c = __instance;
         if (c.m_nview == null || !c.m_nview.IsValid()) return;
-        c.m_nview.Register<long, int>(RequestName, (sender, player, id) => Grant(c, sender, player, id));
+        c.m_nview.Register<long, int>(RequestName, (sender, playerId, id) => Grant(c, sender, playerId, id));
         c.m_nview.Register<int, bool, int>(ReplyName, (sender, id, granted, revision) => Receive(c, sender, id, granted, revision));
       }
     }

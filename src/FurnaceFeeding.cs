@@ -35,14 +35,14 @@ namespace GearAndStorage
                 var piece = __instance.GetComponent<Piece>() ?? __instance.GetComponentInParent<Piece>();
                 // A piece without a recorded creator yields 0 and is never fed, because chest
                 // access is checked against that creator.
-                long owner = piece ? piece.GetCreator() : 0L;
-                if (owner == 0L || !ChestCrafting.MachineAccess(__instance.transform.position, owner))
+                long creator = piece ? piece.GetCreator() : 0L;
+                if (creator == 0L || !ChestCrafting.MachineAccess(__instance.transform.position, creator))
                     return;
                 int fuelSpace = FurnacePolicy.FuelSpace(__instance.GetFuel(), __instance.m_maxFuel);
                 // Clamped at zero in case the queue already exceeds m_maxOre.
                 int oreSpace = Math.Max(0, __instance.m_maxOre - __instance.GetQueueSize());
                 if (fuelSpace == 0 && oreSpace == 0) return;
-                foreach (var container in ChestCrafting.ForMachine(__instance.transform.position,owner,10f))
+                foreach (var container in ChestCrafting.ForMachine(__instance.transform.position,creator,10f))
                 {
                     var inv = container.GetInventory(); bool moved = false;
                     // Iterates a snapshot because stacks are reduced in place and emptied entries

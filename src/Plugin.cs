@@ -38,8 +38,8 @@ namespace GearAndStorage
             // Migrate the existing settings file before replacing Config.
             if(!System.IO.File.Exists(Data.SettingsPath)&&System.IO.File.Exists(Config.ConfigFilePath))
                 System.IO.File.Copy(Config.ConfigFilePath,Data.SettingsPath);
-            var r=new ConfigFile(Data.SettingsPath,false,Info.Metadata);
-            (HarmonyLib.AccessTools.Field(typeof(BaseUnityPlugin),"<Config>k__BackingField")??throw new System.MissingFieldException("BepInEx BaseUnityPlugin.Config backing field")).SetValue(this,r);
+            var settingsFile=new ConfigFile(Data.SettingsPath,false,Info.Metadata);
+            (HarmonyLib.AccessTools.Field(typeof(BaseUnityPlugin),"<Config>k__BackingField")??throw new System.MissingFieldException("BepInEx BaseUnityPlugin.Config backing field")).SetValue(this,settingsFile);
             Rows = Config.Bind("Player", "InventoryRows", 6, new ConfigDescription("Minimum normal inventory rows; purchased rows and recovery space are preserved.", new AcceptableValueRange<int>(4, 9)));
             QuickCount = Config.Bind("QuickSlots", "Count", 3, new ConfigDescription("Quick slots. Removed slots return items to normal inventory.", new AcceptableValueRange<int>(0, 6)));
             HudPosition = Config.Bind("QuickSlots", "HudPosition", new Vector2(20, 160), "HUD position in pixels from the lower left corner.");

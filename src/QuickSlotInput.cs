@@ -23,7 +23,7 @@ namespace GearAndStorage
    if(keyboard==null||key<KeyCode.A||key>KeyCode.Z)return null;
    var layoutKey=keyboard.FindKeyOnCurrentKeyboardLayout(key.ToString());
    if(layoutKey!=null)return layoutKey;
-   return Enum.TryParse(key.ToString(),out Key name)?keyboard[name]:null;
+   return Enum.TryParse(key.ToString(),out Key inputKey)?keyboard[inputKey]:null;
   }
   private static bool Read(KeyCode key,bool down)
   {

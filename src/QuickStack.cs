@@ -49,10 +49,10 @@ namespace GearAndStorage
   internal static void Tick(Player player,bool canAct)
   {
    if(pending.Count==0)return;
-   foreach(var item in pending.OrderBy(i=>i.Value.Id).ToArray())
+   foreach(var entry in pending.OrderBy(i=>i.Value.Id).ToArray())
    {
-    var chest=item.Key;
-    var r=item.Value;
+    var chest=entry.Key;
+    var r=entry.Value;
     if(!canAct||!Enabled.Value||!Accessible(chest,player)||Time.realtimeSinceStartup>r.Deadline){pending.Remove(chest);skipped++;continue;}
     if(!r.Granted||!chest.m_nview.IsOwner())continue;
     if(!r.Local&&chest.m_nview.GetZDO().DataRevision<r.Revision)continue;

@@ -48,8 +48,8 @@ namespace GearAndStorage
             // Height in cells: 4 rows of gear, or quick rows that start at 4.6 with three slots
             // per row. For example, with 70px cells and 5 quick slots the panel is 226 by 478,
             // plus 46 when the trash area is on.
-            var cap = Plugin.QuickCount.Value == 0 ? 4f : Plugin.QuickCount.Value > 3 ? 6.6f : 5.6f;
-            panel.sizeDelta = new Vector2(grid.m_elementSpace * 3f + 16f, grid.m_elementSpace * cap + 16f + (TrashUi.Enabled.Value ? 46 : 0));
+            var heightInCells = Plugin.QuickCount.Value == 0 ? 4f : Plugin.QuickCount.Value > 3 ? 6.6f : 5.6f;
+            panel.sizeDelta = new Vector2(grid.m_elementSpace * 3f + 16f, grid.m_elementSpace * heightInCells + 16f + (TrashUi.Enabled.Value ? 46 : 0));
             TrashUi.Attach(panel);
             return panel;
         }
@@ -112,16 +112,16 @@ namespace GearAndStorage
                         var quickSlot = slot - LayoutPlanner.EquipmentCount;
                         // Gear slots 11–13 reuse layout and label entries 5–7, and slots 0–4 map
                         // to themselves. Quick slots start at slot 5.
-                        var oldEquipmentSlot = slot == PlayerSlots.PouchTag ? 7 : slot == PlayerSlots.Trinket ? 6 : slot == PlayerSlots.SecondUtility ? 5 : slot;
+                        var gearIndex = slot == PlayerSlots.PouchTag ? 7 : slot == PlayerSlots.Trinket ? 6 : slot == PlayerSlots.SecondUtility ? 5 : slot;
                         // Quick slots fill three per row from row 4.6, so quick slot 4 lands at
                         // (1, 5.6).
-                        var position = LayoutPlanner.IsEquipment(slot) ? GearPositions[oldEquipmentSlot] : new Vector2(quickSlot % 3, 4.6f + quickSlot / 3);
+                        var position = LayoutPlanner.IsEquipment(slot) ? GearPositions[gearIndex] : new Vector2(quickSlot % 3, 4.6f + quickSlot / 3);
                         // 8px padding plus the cell centre. With 70px cells, position (1, 0) gives
                         // (113, -43).
                         rect.anchoredPosition = new Vector2(8 + __instance.m_elementSpace * (0.5f + position.x), -8 - __instance.m_elementSpace * (0.5f + position.y));
                         // A filled coin pouch slot (13) shows its balance with thousand separators
                         // instead of a label.
-                        label.text = slot == PlayerSlots.PouchTag && inventory.GetItemAt(x, y) != null ? CoinPouches.Balance(inventory.GetItemAt(x, y)).ToString("N0") : LayoutPlanner.IsEquipment(slot) ? GaS.L.T(Labels[oldEquipmentSlot]) : KeyLabel(Plugin.Keys[quickSlot].Value);
+                        label.text = slot == PlayerSlots.PouchTag && inventory.GetItemAt(x, y) != null ? CoinPouches.Balance(inventory.GetItemAt(x, y)).ToString("N0") : LayoutPlanner.IsEquipment(slot) ? GaS.L.T(Labels[gearIndex]) : KeyLabel(Plugin.Keys[quickSlot].Value);
                         var labelRect = label.rectTransform;
                         labelRect.anchorMin = new Vector2(0f, 1f); labelRect.anchorMax = new Vector2(1f, 1f);
                         labelRect.pivot = new Vector2(0.5f, 1f); labelRect.anchoredPosition = new Vector2(0f, -3f);

@@ -112,8 +112,8 @@ internal static class TrashUi {
     // tooltip.
     if (button == null) {
       button = MakeButton(panel, "GearAndStorage.Trash", GaS.L.T("KOŠ"), new Vector2(0, 23), new Vector2(136, 34), Stage).gameObject;
-      var marker = (RectTransform)button.transform;
-      marker.anchorMin = marker.anchorMax = new Vector2(.5f, 0);
+      var rt = (RectTransform)button.transform;
+      rt.anchorMin = rt.anchorMax = new Vector2(.5f, 0);
       // Releasing a dragged item over the button stages it, the same as clicking.
       button.AddComponent<UIDragHandler>().m_onReleasedOn += (UIDragHandler _) => Stage();
     }

@@ -44,13 +44,13 @@ namespace GearAndStorage.Core
 
         internal static List<QuestLine> Build(IReadOnlyList<QuestDefinition> quests)
         {
-            var id = new Dictionary<string, int>(System.StringComparer.Ordinal);
-            for (int i = 0; i < quests.Count; i++) id[quests[i].ID] = i;
+            var indexById = new Dictionary<string, int>(System.StringComparer.Ordinal);
+            for (int i = 0; i < quests.Count; i++) indexById[quests[i].ID] = i;
             var parents = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Range(0, quests.Count));
             // Union-find: each quest joins its prerequisite's set, so a set is one prerequisite
             // tree. A prerequisite naming an unknown ID is ignored, and for duplicate IDs the
             // later definition wins the lookup.
-            for (int i = 0; i < quests.Count; i++) if (!string.IsNullOrEmpty(quests[i].PreReqID) && id.TryGetValue(quests[i].PreReqID, out int p)) parents[Find(i)] = Find(p);
+            for (int i = 0; i < quests.Count; i++) if (!string.IsNullOrEmpty(quests[i].PreReqID) && indexById.TryGetValue(quests[i].PreReqID, out int p)) parents[Find(i)] = Find(p);
             int Find(int i) { while (parents[i] != i) { parents[i] = parents[parents[i]]; i = parents[i]; } return i; }
             var lines = new List<QuestLine>();
             // Lines are ordered by the earliest written position of any of their members.
@@ -60,7 +60,7 @@ namespace GearAndStorage.Core
                 // Kahn with a position-ordered ready set: topological by prerequisite, written order among the
                 // unconstrained.
                 var dependents = members.ToDictionary(i => i, _ => new List<int>()); var degree = members.ToDictionary(i => i, _ => 0);
-                foreach (int i in members) if (!string.IsNullOrEmpty(quests[i].PreReqID) && id.TryGetValue(quests[i].PreReqID, out int p)) { degree[i]++; dependents[p].Add(i); }
+                foreach (int i in members) if (!string.IsNullOrEmpty(quests[i].PreReqID) && indexById.TryGetValue(quests[i].PreReqID, out int p)) { degree[i]++; dependents[p].Add(i); }
                 var ready = new System.Collections.Generic.SortedSet<int>(members.Where(i => degree[i] == 0));
                 var order = new List<int>();
                 while (ready.Count > 0) { int next = ready.Min; ready.Remove(next); order.Add(next); foreach (int d in dependents[next]) if (--degree[d] == 0) ready.Add(d); }

@@ -89,7 +89,7 @@ namespace GaS
             foreach (var file in files) foreach (var pair in file) Attach(pair.Value);
             // The settings window plugin is found by its full type name. If it has no
             // BuildSettingList method, nothing is rebuilt.
-            foreach (var p in Chainloader.PluginInfos.Values) { var b = p.Instance; if ((UnityEngine.Object)b != (UnityEngine.Object)null && b.GetType().FullName == "ConfigurationManager.ConfigurationManager") b.GetType().GetMethod("BuildSettingList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(b, null); }
+            foreach (var p in Chainloader.PluginInfos.Values) { var plugin = p.Instance; if (plugin != null && plugin.GetType().FullName == "ConfigurationManager.ConfigurationManager") plugin.GetType().GetMethod("BuildSettingList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.Invoke(plugin, null); }
         }
 
         private static void Attach(ConfigEntryBase entry)
@@ -127,8 +127,8 @@ namespace GaS
         internal static string Creature(string prefab)
         {
             // The raw prefab name is used when the scene, the prefab or its Character is missing.
-            string pascal = ZNetScene.instance?.GetPrefab(prefab)?.GetComponent<Character>()?.m_name ?? prefab;
-            return Localization.instance == null ? pascal : Localization.instance.Localize(pascal);
+            string name = ZNetScene.instance?.GetPrefab(prefab)?.GetComponent<Character>()?.m_name ?? prefab;
+            return Localization.instance == null ? name : Localization.instance.Localize(name);
         }
 
         private sealed class ConfigurationManagerAttributes
