@@ -46,7 +46,7 @@ namespace GearAndStorage
                 // rows have cells to load into; saved rows ("invrows", loaded later) may be up to 9.
                 __instance.GetInventory().m_height = Math.Max(__instance.GetInventory().GetHeight(), Math.Max(state.NormalRows, 9) + 2);
             }
-            static void Postfix(Player __instance) { var s = Track(__instance);s.Loading=false;  Normalize(__instance); }
+            static void Postfix(Player __instance) { Track(__instance).Loading=false;  Normalize(__instance); }
             /// <summary>
             /// The finalizer clears Loading even if Load throws; otherwise normalization and every
             /// grid patch would stay disabled.

@@ -31,7 +31,6 @@ internal static class QuestCameraInput
     {
       if(instruction.opcode == OpCodes.Call && Equals(instruction.operand, original))
       {
-        instruction.opcode = OpCodes.Call;
         instruction.operand = replacement;
         found = true;
       }

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using ZInventory=global::Inventory;
 namespace GearAndStorage
 {
  internal static class QuickStack
